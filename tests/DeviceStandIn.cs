@@ -16,11 +16,11 @@ namespace Tests
         public string Link { get; }
         public string ReplyFile { get; }
 
-        public DeviceStandIn(string mode, string replies, int reportLength = 65)
+        public DeviceStandIn(string mode, string replies, int reportLength = 65, string link = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
-            Link = Path.Combine(Folder, "device");
+            Link = link ?? Path.Combine(Folder, "device");
             ReplyFile = Path.Combine(Folder, "replies.txt");
             File.WriteAllText(ReplyFile, replies, System.Text.Encoding.GetEncoding("iso-8859-1"));
             _process = Process.Start(new ProcessStartInfo("python3",
