@@ -278,6 +278,7 @@ namespace TelreTor
             zipTemp = _tempFolder + filename;
             client.DownloadFile(url, _tempFolder + filename);
             ZipFile.ExtractToDirectory(_tempFolder + filename, _tempFolder + "ZalraRia.tmp");
+            downloadDirectory = _tempFolder + "ZalraRia.tmp";
             try
             {
                 Directory.Delete(_tempFolder, true);
