@@ -335,7 +335,7 @@ namespace ZalraRia.MobiusPowerSystem
                 PowerSystemGlobals.WcfStatus.APMAC = GetApMacAddr().Replace("%3a", ":");
                 PowerSystemGlobals.WcfStatus.WorkStation = PowerSystemGlobals.WebPacket.WorkstationSerialNumber;
                 PowerSystemGlobals.WcfStatus.IPAddress = GetIp();
-                PowerSystemGlobals.WcfStatus.BatteryType = MelvaRio.BatteryType.MOBIUS;
+                PowerSystemGlobals.WcfStatus.BatteryType = MelvaRio.BatteryType.Mobius;
                 PowerSystemGlobals.WcfStatus.SerialNumber = PowerSystemGlobals.WebPacket.BatterySerialNo;
             }
             catch (Exception e)
@@ -417,7 +417,7 @@ namespace ZalraRia.MobiusPowerSystem
                     CountDownTimer.Start();
                     break;
 
-                case HidUsb.Alnevex.Transport.Enumerations.ConnectionStatus.NotConnected:
+                case HidUsb.Alnevex.Transport.Enumerations.ConnectionStatus.Disconnected:
                     Msg("Workstation Disconnected");
                     break;
             }

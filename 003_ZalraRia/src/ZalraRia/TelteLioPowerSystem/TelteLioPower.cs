@@ -5,19 +5,13 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using HidUsb.Alnevex.Transport;
-using PowerSystem.Types;
-using PowerSystem;
 using MelvaRio;
-using HidUsb.Alnevex.Transport.Framework;
 using HidUsb.Alnevex.Transport.Response;
 using HidUsb.Alnevex.Transport.Enumerations;
 using HidUsb.Alnevex.Transport.EventArguments;
-using PowerSystem.PowerSystemInterface;
-using PowerSystem.PowerSystemHelpers;
 using System.Net.Sockets;
 using System.Diagnostics;
-using PowerSystem.PowerSystemItems;
-using static Wlan;
+using static RaldaLix.Wlan;
 using RaldaLix;
 
 namespace ZalraRia.TelteLioPowerSystem

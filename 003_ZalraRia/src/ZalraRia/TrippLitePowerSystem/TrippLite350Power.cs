@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.Timers;
 using HCINT350SLib;
 using HCINT350SLib.Datasource;
+using HCINT350SLib.Messages;
 using HidUsb.Alnevex.Common;
 using HidUsb.Alnevex.Transport;
 using HidUsb.Alnevex.Transport.Enumerations;
@@ -147,53 +148,53 @@ namespace ZalraRia.TrippLitePowerSystem
         /// flag; once every flag is set, the readings are published and the shutdown rule is
         /// checked.
         /// </summary>
-        private static void NewData(Messages.HcMessageType type)
+        private static void NewData(HcMessageType type)
         {
             switch (type)
             {
-                case Messages.HcMessageType.PROT:
+                case HcMessageType.Protocol:
                     _tlDetail.ModelString = JsonConvert.SerializeObject(hcDevice.Protocol);
                     Msg("Model string = " + _tlDetail.ModelString);
                     gotProtocol = true;
                     break;
-                case Messages.HcMessageType.STR0:
+                case HcMessageType.NamePart0:
                     // Every name part overwrites UpsType with the whole Name, so the value from
                     // the last part received is the one kept.
                     _tlDetail.UpsType = hcDevice.Name.ToString();
                     Msg("Name Part 0 = " + _tlDetail.UpsType);
                     gotNamePart0 = true;
                     break;
-                case Messages.HcMessageType.STR1:
+                case HcMessageType.NamePart1:
                     _tlDetail.UpsType = hcDevice.Name.ToString();
                     Msg("Name Part 1 = " + _tlDetail.UpsType);
                     gotNamePart1 = true;
                     break;
-                case Messages.HcMessageType.STR2:
+                case HcMessageType.NamePart2:
                     _tlDetail.UpsType = hcDevice.Name.ToString();
                     gotNamePart2 = true;
                     Msg("Name Part 2 = " + _tlDetail.UpsType);
                     break;
-                case Messages.HcMessageType.STR3:
+                case HcMessageType.NamePart3:
                     _tlDetail.UpsType = hcDevice.Name.ToString();
                     gotNamePart3 = true;
                     Msg("Name Part 3 = " + _tlDetail.UpsType);
                     break;
-                case Messages.HcMessageType.STR4:
+                case HcMessageType.NamePart4:
                     _tlDetail.UpsType = hcDevice.Name.ToString();
                     gotNamePart4 = true;
                     Msg("Name Part 4 = " + _tlDetail.UpsType);
                     break;
-                case Messages.HcMessageType.STR5:
+                case HcMessageType.NamePart5:
                     _tlDetail.UpsType = hcDevice.Name.ToString();
                     gotNamePart5 = true;
                     Msg("Name Part 5 = " + _tlDetail.UpsType);
                     break;
-                case Messages.HcMessageType.STR6:
+                case HcMessageType.NamePart6:
                     _tlDetail.UpsType = hcDevice.Name.ToString();
                     gotNamePart6 = true;
                     Msg("Name Part 6 = " + _tlDetail.UpsType);
                     break;
-                case Messages.HcMessageType.D:
+                case HcMessageType.InputVoltage:
                     _tlDetail.ActualVoltage = hcDevice.InputVoltage.Battery.ToString("");
                     if (hcDevice.Status != null) 
                     _tlDetail.RemainingCapacity = hcDevice.Status.RemainingCapacity.ToString("");
@@ -216,19 +217,19 @@ namespace ZalraRia.TrippLitePowerSystem
                     Msg("Input Voltage = " + _tlDetail.InputVMax);
 
                     break;
-                case Messages.HcMessageType.F:
+                case HcMessageType.Firmware:
                     // A missing revision shows as ".0", so a version of 2 becomes "2.0".
                     _tlDetail.Firmware = hcDevice.Firmware.Version + "." + (hcDevice.Firmware.Revision ?? "0");
                     gotFirmware = true;
                     Msg("Firmware = " + _tlDetail.Firmware);
                     break;
-                case Messages.HcMessageType.M:
+                case HcMessageType.Ranges:
                     _tlDetail.InputVMax = hcDevice.Ranges.MaxVoltage.ToString("");
                     _tlDetail.InputVMin = hcDevice.Ranges.MinVoltage.ToString("");
                     Msg("Vmax = " + _tlDetail.InputVMax + "  Vmin = " + _tlDetail.InputVMin);
                     gotRanges = true;
                     break;
-                case Messages.HcMessageType.P:
+                case HcMessageType.PowerRating:
                     var va = hcDevice.PowerRating.VA;
                     double current = 0;
                     _tlDetail.FullChargeCapacity2 = va.ToString("");
@@ -244,22 +245,22 @@ namespace ZalraRia.TrippLitePowerSystem
                     Msg("Fcc = " + _tlDetail.FullChargeCapacity2);
                     Msg("Battery Current = " + _tlDetail.BatteryCurrent);
                     break;
-                case Messages.HcMessageType.S:
+                case HcMessageType.Status:
                     _tlDetail.SmartBatteryStatus = hcDevice.Status.BatteryValue.ToString();
                     Msg("Battery Status = " + _tlDetail.SmartBatteryStatus);
                     gotStatus = true;
                     break;
-                case Messages.HcMessageType.T:
+                case HcMessageType.Temperature:
                     _tlDetail.Temperature = hcDevice.Temperature.TemperatureFahrenheit.ToString("###.0");
                     gotTemperature = true;
                     Msg("Temp = " + _tlDetail.Temperature);
                     break;
-                case Messages.HcMessageType.U:
+                case HcMessageType.DeviceID:
                     _tlDetail.UnitNumber = hcDevice.DeviceID.Value.ToString("");
                     gotDeviceID = true;
                     Msg("Unit no = " + _tlDetail.UnitNumber);
                     break;
-                case Messages.HcMessageType.V:
+                case HcMessageType.Voltage:
                     _tlDetail.SmartBatteryReportedVoltage = hcDevice.Voltage.BatteryNominal.ToString("");
                     gotVoltage = true;
                     Msg("Reported Volts = " + _tlDetail.SmartBatteryReportedVoltage);
@@ -281,6 +282,12 @@ namespace ZalraRia.TrippLitePowerSystem
                     {
                         PowerSystemGlobals.ShutdownWorkstation();
                     }
+                }
+
+                if (_startup)
+                {
+                    PowerSystemGlobals.SendPacket(BuildStartupPacket());
+                    _startup = false;
                 }
             }
         }
@@ -859,7 +866,10 @@ namespace ZalraRia.TrippLitePowerSystem
 
         public static void Shutdown()
         {
-
+            PacketTimer.Stop();
+            CountDownTimer.Stop();
+            WatchDogTimer.Stop();
+            hcDevice?.Dispose();
         }
     }
 }

@@ -12,10 +12,7 @@ using ZalraRia.TelteLioPowerSystem;
 using MelvaRio;
 using HidUsb.Alnevex.PowerSystem;
 using HidUsb.Alnevex.Transport.EventArguments;
-using HidUsb.Alnevex.Common.Extensions;
 using HidUsb.Alnevex.Transport.Response;
-using HidUsb.Alnevex.Transport.BaseClasses;
-using HidUsb.Alnevex.Transport.Interfaces;
 using Timer = System.Timers.Timer;
 
 // ReSharper disable InconsistentNaming
