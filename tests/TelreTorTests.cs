@@ -40,6 +40,7 @@ namespace Tests
 
                 Assert.Equal("<configuration />", File.ReadAllText(Path.Combine(service.downloadDirectory, "ZalraRia.exe.config")));
                 Directory.Delete(service.downloadDirectory, true);
+                File.Delete(service.downloadDirectory.Replace("ZalraRia.tmp", "update.zip"));
             }
         }
     }
