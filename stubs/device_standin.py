@@ -5,11 +5,12 @@ It computes nothing: each request gets the reply that the reply file gives for i
 read again for every request, so values can change while a program runs. A reply file line is
     REQUEST REPLY
 split at the first space; both sides take Python escapes (\\x00, \\r, \\x20 for a space in a
-request). Lines that are empty or start with '#' are skipped; a request with no line gets no reply.
+request). Lines that are empty or start with '#' are skipped; a request with no line gets no
+reply; one with several lines gets each reply in turn, each its own report or line.
 
-  hid    mode: reads whole reports of --report-length bytes, report id first; the request is the
-              report less its id and trailing zero bytes; the reply goes back as one report
-              (id 0, cut or padded with zeros to the report length).
+  hid    mode: reads whole reports of REPORT_LENGTH bytes (65 when not given), report id first;
+              the request is the report less its id and trailing zero bytes; the reply goes back
+              as one report (id 0, cut or padded with zeros to the report length).
   serial mode: a request is the bytes up to a carriage return; the reply goes back ending in one.
 
 usage: device_standin.py hid|serial LINK_PATH REPLY_FILE [REPORT_LENGTH]
@@ -29,7 +30,7 @@ def replies(path):
             if not line.strip() or line.startswith("#"):
                 continue
             request, _, reply = line.partition(" ")
-            table[decode(request)] = decode(reply)
+            table.setdefault(decode(request), []).append(decode(reply))
     return table
 
 
@@ -62,14 +63,13 @@ def main():
                 if b"\r" not in pending:
                     break
                 request, _, pending = pending.partition(b"\r")
-            reply = replies(reply_file).get(request)
-            print("request %r -> reply %r" % (request, reply), flush=True)
-            if reply is None:
-                continue
-            if mode == "hid":
-                os.write(master, (b"\0" + reply)[:length].ljust(length, b"\0"))
-            else:
-                os.write(master, reply + b"\r")
+            answers = replies(reply_file).get(request, [])
+            print("request %r -> replies %r" % (request, answers), flush=True)
+            for reply in answers:
+                if mode == "hid":
+                    os.write(master, (b"\0" + reply)[:length].ljust(length, b"\0"))
+                else:
+                    os.write(master, reply + b"\r")
 
 
 if __name__ == "__main__":

@@ -35,6 +35,7 @@ namespace Tests
         public static ZalraRiaService Start(params string[] settings)
         {
             Settings(settings);
+            PowerSystemGlobals.WindowsShuttingDown = false;
             var service = new ZalraRiaService();
             Call(service, "OnStart", new object[] { new string[0] });
             return service;
@@ -153,6 +154,105 @@ namespace Tests
             Assert.Equal("", build.Invoke(null, null));
             Assert.NotSame(transport, PowerSystemGlobals.HidUsb);
             Assert.True(transport.Disposed);
+        }
+
+        static string Example(string name) => File.ReadAllText(DeviceStandIn.Repo("examples/ZalraRia/" + name));
+
+        [Fact]
+        public void TelteLioUnitIsMonitored()
+        {
+            // On mains at 3 %; QPI is answered "(ACK" first.
+            var replies = Example("telteLio.replies").Replace(" 80 25", " 3 25") + "QPI\\r\\r\\x8f\\x030 (ACK\n";
+            replies = replies.Replace("QPI\\r\\r\\x8f\\x030 (PI00\n", "") + "QPI\\r\\r\\x8f\\x030 (PI00\n";
+            using (var server = new HttpFolder())
+            using (var unit = new DeviceStandIn("hid", replies))
+            {
+                Environment.SetEnvironmentVariable("HID_DEVICES", "1111:0001:65:" + unit.Link);
+                var shutDownLog = ZalraRiaStart.ShutDownLog(unit.Folder);
+                var service = ZalraRiaStart.Start("PowerSystem", "TelteLio", "Vid", "1111", "Pid", "0001",
+                    "Apdmz", server.Url, "GetDataInterval", "1", "PacketInterval", "4");
+                try
+                {
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178123456&csn=311SOOP123456&"), 15);
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178123456&csn=311SOOP123456&fcc=23438&vol=12800&da1v=12800&c1v=4266&c2v=4266&c3v=4266&amps=1500&da1c=1500&temp=77&cl=3&nam=TelteLioTLB&"), 15);
+                    var status = PowerSystemGlobals.WcfStatus;
+                    Assert.Equal(BatteryType.TelteLio, status.BatteryType);
+                    Assert.Equal(3, status.ChargeLevel);
+                    Assert.True(status.Charging);
+                    Assert.Equal("02:05", status.RemainingTime);
+                    Assert.Equal(77, status.BatteryTemperature);
+                    Assert.Equal(1500, status.OutLoadCurrent);
+                    Assert.Equal("3116178123456", status.ModelNumber);
+                    Assert.Equal("311SOOP123456", status.WorkStation);
+                    Assert.Equal("12#34#56", status.SerialNumber);
+
+                    // "(NAK" leaves the unit on mains; off mains at 3 % it is shut down, once.
+                    File.WriteAllText(unit.ReplyFile, replies.Replace("QMOD\\r\\x8f\\x030 (L", "QMOD\\r\\x8f\\x030 (NAK"));
+                    Thread.Sleep(8000);
+                    Assert.True(status.Charging);
+                    Assert.False(File.Exists(shutDownLog));
+                    File.WriteAllText(unit.ReplyFile, replies.Replace("QMOD\\r\\x8f\\x030 (L", "QMOD\\r\\x8f\\x030 (B"));
+                    ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 10);
+                    Thread.Sleep(8000);
+                    Assert.Single(File.ReadAllLines(shutDownLog));
+                }
+                finally
+                {
+                    ZalraRiaStart.Stop(service);
+                }
+            }
+        }
+
+        [Fact]
+        public void MobiusUnitIsMonitoredAndCountsDown()
+        {
+            var replies = Example("mobius.replies");
+            using (var server = new HttpFolder())
+            using (var unit = new DeviceStandIn("hid", replies))
+            {
+                Environment.SetEnvironmentVariable("HID_DEVICES", "2222:0001:65:" + unit.Link);
+                var shutDownLog = ZalraRiaStart.ShutDownLog(unit.Folder);
+                var service = ZalraRiaStart.Start("PowerSystem", "Mobius", "Vid", "2222", "Pid", "0001",
+                    "Apdmz", server.Url, "GetDataInterval", "1", "PacketInterval", "2");
+                try
+                {
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=17&ipc=1&bsn=3116178000777&csn=311SOOP000777&"), 10);
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178000777&csn=311SOOP000777&fcc=23438&vol=12800&c1v=4266&c2v=4267&c3v=4267&amps=1500&temp=25&cl=80&"), 10);
+                    var status = PowerSystemGlobals.WcfStatus;
+                    Assert.Equal(BatteryType.Mobius, status.BatteryType);
+                    Assert.Equal(80, status.ChargeLevel);
+                    Assert.Equal("02:05", status.RemainingTime);
+                    Assert.True(status.Charging);
+                    Assert.Equal(150, status.CountDownTimer);
+                    Assert.Equal(1500, status.OutLoadCurrent);
+                    Assert.Equal("3116178000777", status.SerialNumber);
+
+                    // A count-down that is not a number reads as 150; below 120 the battery is out,
+                    // back over 120 it is in again.
+                    Func<string, string> countDown = value => replies.Replace("MCB:CountDownTimer 150", "MCB:CountDownTimer " + value);
+                    File.WriteAllText(unit.ReplyFile, countDown("--"));
+                    Thread.Sleep(2500);
+                    Assert.Equal(150, status.CountDownTimer);
+                    File.WriteAllText(unit.ReplyFile, countDown("100"));
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=18&ipc=1&bsn=3116178000777&csn=311SOOP000777&cdt=100&"), 5);
+                    File.WriteAllText(unit.ReplyFile, countDown("150"));
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=19&"), 5);
+                    Assert.Single(System.Text.RegularExpressions.Regex.Matches(server.Log, "a=18&"));
+
+                    // Below 31 the workstation is shut down, once; below 3 the unit is told to shut
+                    // down and the transport is closed.
+                    File.WriteAllText(unit.ReplyFile, countDown("25"));
+                    ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 5);
+                    Thread.Sleep(2500);
+                    Assert.Single(File.ReadAllLines(shutDownLog));
+                    File.WriteAllText(unit.ReplyFile, countDown("2"));
+                    ZalraRiaStart.WaitFor(() => PowerSystemGlobals.HidUsb.Disposed, 5);
+                }
+                finally
+                {
+                    ZalraRiaStart.Stop(service);
+                }
+            }
         }
 
         [Fact]

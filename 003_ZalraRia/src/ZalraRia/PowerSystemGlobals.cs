@@ -9,7 +9,6 @@ using System.Reflection;
 using Connect;
 using HidUsb.Alnevex.Transport.Usb;
 using MelvaRio;
-using ZalraRia.TelteLioPowerSystem;
 
 namespace ZalraRia
 {
@@ -87,12 +86,18 @@ namespace ZalraRia
         }
 
         /// <summary>
-        /// Writes a Mobius query and returns the text of its reply.
+        /// Writes a Mobius query and returns the text of its reply: the report after its first zero
+        /// byte (the whole report when it has none), less trailing NULs, CR and LF.
         /// </summary>
         public static string GetMobiusVal(string command)
         {
             WriteUsb(command);
-            var value = TelteLioPower.ReadUsb();
+            if (!HidUsb.IsConnected)
+                HidUsb.Connect();
+            var response = HidUsb.Read();
+            if (response == null) return "";
+            var start = Array.IndexOf(response.Data, (byte)0) + 1;
+            var value = System.Text.Encoding.ASCII.GetString(response.Data, start, response.Data.Length - start).TrimEnd('\0').TrimEnd('\r', '\n');
             Msg(command + "->" + value);
             return value;
         }

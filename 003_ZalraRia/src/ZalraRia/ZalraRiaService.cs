@@ -89,6 +89,7 @@ namespace ZalraRia
                     TrippLitePower.Shutdown();
                     break;
             }
+            PowerSystemGlobals.HidUsb?.Dispose();
             _host?.Close();
         }
     }

@@ -445,7 +445,7 @@ namespace ZalraRia.MobiusPowerSystem
         {
             PowerSystemGetDataTimer.Stop();
             PacketTimer.Stop();
-            PacketTimer.Stop();
+            CountDownTimer.Stop();
         }
        
         private static void Msg(string msg)

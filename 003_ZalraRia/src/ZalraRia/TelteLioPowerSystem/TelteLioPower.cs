@@ -726,7 +726,9 @@ namespace ZalraRia.TelteLioPowerSystem
 
         public static void Shutdown()
         {
-
+            PacketTimer.Stop();
+            CountDownTimer.Stop();
+            WatchDogTimer.Stop();
         }
 
     }
