@@ -256,6 +256,49 @@ namespace Tests
         }
 
         [Fact]
+        public void TrippLiteUnitIsReadThroughTlwinhid()
+        {
+            var usages = Example("trippLite.usages");
+            using (var server = new HttpFolder())
+            using (var unit = new DeviceStandIn("hid", ""))
+            {
+                var usageFile = Path.Combine(unit.Folder, "usages.txt");
+                File.WriteAllText(usageFile, usages);
+                Environment.SetEnvironmentVariable("TLWINHID_USAGES", usageFile);
+                Environment.SetEnvironmentVariable("HID_DEVICES", "09AE:3107:65:" + unit.Link);
+                var shutDownLog = ZalraRiaStart.ShutDownLog(unit.Folder);
+                var service = ZalraRiaStart.Start("PowerSystem", "TrippLite", "Vid", "09AE", "Pid", "3107",
+                    "Apdmz", server.Url, "GetDataInterval", "1", "PacketInterval", "4");
+                try
+                {
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178911&csn=311SOOP911&"), 10);
+                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178911&csn=311SOOP911&fcc=200&vol=13&c1v=4&c2v=4&c3v=4&amps=15&temp=-10&cl=50&"), 10);
+                    var status = PowerSystemGlobals.WcfStatus;
+                    Assert.Equal(BatteryType.TrippLite, status.BatteryType);
+                    Assert.Equal(50, status.ChargeLevel);
+                    Assert.True(status.Charging);
+                    // On mains the time is 1092 minutes scaled by the charge; 250 K is -10 °F.
+                    Assert.Equal("09:06", status.RemainingTime);
+                    Assert.Equal(-10, status.BatteryTemperature);
+                    Assert.Equal("7", status.ModelNumber);
+                    Assert.False(File.Exists(shutDownLog));
+
+                    // Off mains the device's run time (240 s) is shown, and at 3 % the workstation
+                    // is shut down, once.
+                    File.WriteAllText(usageFile, usages.Replace("85,66 50", "85,66 3").Replace("85,D0 1", "85,D0 0"));
+                    ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 10);
+                    Assert.Equal("00:04", status.RemainingTime);
+                    Thread.Sleep(7000);
+                    Assert.Single(File.ReadAllLines(shutDownLog));
+                }
+                finally
+                {
+                    ZalraRiaStart.Stop(service);
+                }
+            }
+        }
+
+        [Fact]
         public void Encryption64RoundTripNeedsTheKey()
         {
             var des = new Encryption64();

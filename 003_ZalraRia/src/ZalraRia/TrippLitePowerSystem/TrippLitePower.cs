@@ -697,7 +697,7 @@ namespace ZalraRia.TrippLitePowerSystem
                     port = IntPtr.Zero;
                     if (p != IntPtr.Zero)
                     {
-                        Marshal.Release(p);
+                        HID_Close(p);
                     }
                     break;
             }
