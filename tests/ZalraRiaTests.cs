@@ -7,6 +7,8 @@ using Connect;
 using MelvaRio;
 using Xunit;
 using ZalraRia;
+using ZalraRia.MobiusPowerSystem;
+using ZalraRia.TelteLioPowerSystem;
 
 namespace Tests
 {
@@ -296,6 +298,75 @@ namespace Tests
                     ZalraRiaStart.Stop(service);
                 }
             }
+        }
+
+        [Fact]
+        public void TelteLioRepliesAndPacketFollowTheirRules()
+        {
+            var power = typeof(ZalraRiaService).Assembly.GetType("ZalraRia.TelteLioPowerSystem.TelteLioPower");
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var replies = Example("telteLio.replies");
+            using (var unit = new DeviceStandIn("hid", replies))
+            {
+                Environment.SetEnvironmentVariable("HID_DEVICES", "1111:0001:65:" + unit.Link);
+                ZalraRiaStart.Settings("GetDataInterval", "1", "PacketInterval", "4");
+                PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(0x1111, 0x0001);
+                PowerSystemGlobals.HidUsb.Connect();
+                var detail = Activator.CreateInstance(power.Assembly.GetType("ZalraRia.TelteLioPowerSystem.BatteryDetail"), true);
+                power.GetField("_telteLioBattery", flags).SetValue(null, detail);
+                Func<string, object> value = name => detail.GetType().GetProperty(name).GetValue(detail);
+                Action<string, string> reply = (command, text) =>
+                {
+                    File.WriteAllText(unit.ReplyFile, System.Text.RegularExpressions.Regex.Replace(replies, "(?m)^(" + command + "\\S*) .*$", "$1 " + text));
+                    TelteLioPower.GetTelteLioVal(command);
+                };
+
+                // QMOD: only S and L are on mains.
+                reply("QMOD", "(S");
+                Assert.Equal(true, value("OnAc"));
+                reply("QMOD", "(P");
+                Assert.Equal(false, value("OnAc"));
+                Assert.Equal("0", value("ChargingStatus"));
+
+                // BGT: only sealed lead acid and the two lithium types are read.
+                reply("BGT", "NI 300 XX999999 20240101 OTH 20 90 98");
+                Assert.Null(value("BattSerial"));
+                reply("BGT", "SE 300 XX999999 20240101 SLA 20 90 98");
+                Assert.Equal("3116178999999", value("BattSerial"));
+
+                // QGS: without "---.-" the capacity divides by the millivolts; °C to °F truncates.
+                reply("QAV", "(230.0 12.70 12.80 000 000 1.500");
+                reply("QGS", "(230.0 000.0 50.0 -1.500 025 13.6 21.4 000 000");
+                Assert.Equal("23", value("BatteryCapacity"));
+                Assert.Equal("69", value("UnitTemperature"));
+                Assert.Equal("1500", value("OutLoadCurrent"));
+            }
+
+            // The packet's values are capped, negatives are 0, and what does not parse stays.
+            var capped = Activator.CreateInstance(power.Assembly.GetType("ZalraRia.TelteLioPowerSystem.BatteryDetail"), true);
+            power.GetField("_telteLioBattery", flags).SetValue(null, capped);
+            Action<string, object> set = (name, v) => capped.GetType().GetProperty(name).SetValue(capped, v);
+            set("BatteryCapacity", "40000");
+            set("BatteryVoltage", "-5");
+            set("SocPct", "x");
+            power.GetMethod("ValidatePacket", flags).Invoke(null, null);
+            Assert.Equal("38400", capped.GetType().GetProperty("BatteryCapacity").GetValue(capped));
+            Assert.Equal("0", capped.GetType().GetProperty("BatteryVoltage").GetValue(capped));
+            Assert.Equal("x", capped.GetType().GetProperty("SocPct").GetValue(capped));
+        }
+
+        [Fact]
+        public void MobiusCountDownAndRemainingTimeFollowTheirRules()
+        {
+            ZalraRiaStart.Settings("GetDataInterval", "1", "PacketInterval", "4");
+            Assert.Equal("150", MobiusPower.ConvertCountDown("--"));
+            Assert.Equal("150", MobiusPower.ConvertCountDown("40000"));
+            Assert.Equal("25", MobiusPower.ConvertCountDown("25"));
+
+            var minutes = typeof(MobiusPower).GetMethod("RemainingTimeMinutes", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Equal("00:45", minutes.Invoke(null, new object[] { "45" }));
+            Assert.Equal("02:05", minutes.Invoke(null, new object[] { "125" }));
+            Assert.Equal("24:00", minutes.Invoke(null, new object[] { "2000" }));
         }
 
         [Fact]

@@ -715,6 +715,9 @@ namespace ZalraRia.TrippLitePowerSystem
 
         public static void Shutdown()
         {
+            PacketTimer.Stop();
+            CountDownTimer.Stop();
+            WatchDogTimer.Stop();
         }
     }
 }
