@@ -51,12 +51,37 @@ namespace Tests
         /// <summary>
         /// Puts stubs/shutdown first on PATH; the returned file gets one line per ShutDown call.
         /// </summary>
-        public static string ShutDownLog(string folder)
+        static string ShutDownLog(string folder)
         {
             var log = Path.Combine(folder, "shutdown.log");
             Environment.SetEnvironmentVariable("PATH", DeviceStandIn.Repo("stubs/shutdown") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("SHUTDOWN_LOG", log);
             return log;
+        }
+
+        /// <summary>
+        /// Plays the unit on the device stand-in and the server in a folder, starts ZalraRia for
+        /// them and runs the job, which gets the server, the unit and the ShutDown log.
+        /// </summary>
+        public static void Monitor(string system, string vid, string pid, int reportLength, string replies, int packetInterval,
+            Action<HttpFolder, DeviceStandIn, string> job)
+        {
+            using (var server = new HttpFolder())
+            using (var unit = new DeviceStandIn("hid", replies, reportLength))
+            {
+                Environment.SetEnvironmentVariable("HID_DEVICES", $"{vid}:{pid}:{reportLength}:{unit.Link}");
+                var shutDownLog = ShutDownLog(unit.Folder);
+                var service = Start("PowerSystem", system, "Vid", vid, "Pid", pid, "Apdmz", server.Url,
+                    "GetDataInterval", "1", "PacketInterval", packetInterval.ToString());
+                try
+                {
+                    job(server, unit, shutDownLog);
+                }
+                finally
+                {
+                    Stop(service);
+                }
+            }
         }
 
         public static void WaitFor(Func<bool> condition, int seconds)
@@ -92,50 +117,38 @@ namespace Tests
         [Fact]
         public void TrippLite350UnitIsMonitoredThroughHcDevice()
         {
-            using (var server = new HttpFolder())
-            using (var unit = new DeviceStandIn("hid", Unit, 9))
+            // Each packet tick restarts the 10 s refresh, so refreshes come every 11 s.
+            ZalraRiaStart.Monitor("TrippLite350", "09AE", "3016", 9, Unit, 11, (server, unit, shutDownLog) =>
             {
-                Environment.SetEnvironmentVariable("HID_DEVICES", "09AE:3016:9:" + unit.Link);
-                var shutDownLog = ZalraRiaStart.ShutDownLog(unit.Folder);
-                // Each packet tick restarts the 10 s refresh, so refreshes come every 11 s.
-                var service = ZalraRiaStart.Start("PowerSystem", "TrippLite350", "Vid", "09AE", "Pid", "3016",
-                    "Apdmz", server.Url, "GetDataInterval", "1", "PacketInterval", "11");
-                try
-                {
-                    // Without a Status reply no refresh completes and no packet is sent.
-                    Thread.Sleep(13000);
-                    Assert.DoesNotContain("GET", server.Log);
+                // Without a Status reply no refresh completes and no packet is sent.
+                Thread.Sleep(13000);
+                Assert.DoesNotContain("GET", server.Log);
 
-                    File.AppendAllText(unit.ReplyFile, Status);
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178911&csn=311SOOP911"), 15);
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178911&csn=311SOOP911&fcc=19444&vol=18&c1v=6&c2v=6&c3v=6&amps=19&temp=60&cl=3&"), 15);
+                File.AppendAllText(unit.ReplyFile, Status);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178911&csn=311SOOP911"), 15);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178911&csn=311SOOP911&fcc=19444&vol=18&c1v=6&c2v=6&c3v=6&amps=19&temp=60&cl=3&"), 15);
 
-                    var status = new StatusService().GetStatus();
-                    Assert.Same(PowerSystemGlobals.WcfStatus, status);
-                    ZalraRiaStart.WaitFor(() => status.ChargeLevel == 3, 15);
-                    Assert.Equal(BatteryType.TrippLite, status.BatteryType);
-                    Assert.Equal("00:33", status.RemainingTime);
-                    Assert.True(status.Charging);
-                    Assert.Equal(59.6, status.BatteryTemperature);
-                    Assert.Equal("{\"Version\":\"010A\"}", status.ModelNumber);
-                    Assert.Equal(19, status.OutLoadCurrent);
-                    Assert.Equal("3116178911", status.SerialNumber);
-                    Assert.Equal("311SOOP911", status.WorkStation);
-                    Assert.True(status.UsbConnected);
-                    // On mains a low charge shuts nothing down; off mains it does, once.
-                    Assert.False(File.Exists(shutDownLog));
+                var status = new StatusService().GetStatus();
+                Assert.Same(PowerSystemGlobals.WcfStatus, status);
+                ZalraRiaStart.WaitFor(() => status.ChargeLevel == 3, 15);
+                Assert.Equal(BatteryType.TrippLite, status.BatteryType);
+                Assert.Equal("00:33", status.RemainingTime);
+                Assert.True(status.Charging);
+                Assert.Equal(59.6, status.BatteryTemperature);
+                Assert.Equal("{\"Version\":\"010A\"}", status.ModelNumber);
+                Assert.Equal(19, status.OutLoadCurrent);
+                Assert.Equal("3116178911", status.SerialNumber);
+                Assert.Equal("311SOOP911", status.WorkStation);
+                Assert.True(status.UsbConnected);
+                // On mains a low charge shuts nothing down; off mains it does, once.
+                Assert.False(File.Exists(shutDownLog));
 
-                    File.WriteAllText(unit.ReplyFile, Unit.Replace("D78B4", "D00B4") + Status);
-                    ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 15);
-                    Assert.False(PowerSystemGlobals.WcfStatus.Charging);
-                    Thread.Sleep(12000);
-                    Assert.Equal(new[] { "/s /f /t 1" }, Array.ConvertAll(File.ReadAllLines(shutDownLog), l => l.Substring(20)));
-                }
-                finally
-                {
-                    ZalraRiaStart.Stop(service);
-                }
-            }
+                File.WriteAllText(unit.ReplyFile, Unit.Replace("D78B4", "D00B4") + Status);
+                ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 15);
+                Assert.False(PowerSystemGlobals.WcfStatus.Charging);
+                Thread.Sleep(12000);
+                Assert.Equal(new[] { "/s /f /t 1" }, Array.ConvertAll(File.ReadAllLines(shutDownLog), l => l.Substring(20)));
+            });
         }
 
         [Fact]
@@ -166,138 +179,102 @@ namespace Tests
             // On mains at 3 %; QPI is answered "(ACK" first.
             var replies = Example("telteLio.replies").Replace(" 80 25", " 3 25") + "QPI\\r\\r\\x8f\\x030 (ACK\n";
             replies = replies.Replace("QPI\\r\\r\\x8f\\x030 (PI00\n", "") + "QPI\\r\\r\\x8f\\x030 (PI00\n";
-            using (var server = new HttpFolder())
-            using (var unit = new DeviceStandIn("hid", replies))
+            ZalraRiaStart.Monitor("TelteLio", "1111", "0001", 65, replies, 4, (server, unit, shutDownLog) =>
             {
-                Environment.SetEnvironmentVariable("HID_DEVICES", "1111:0001:65:" + unit.Link);
-                var shutDownLog = ZalraRiaStart.ShutDownLog(unit.Folder);
-                var service = ZalraRiaStart.Start("PowerSystem", "TelteLio", "Vid", "1111", "Pid", "0001",
-                    "Apdmz", server.Url, "GetDataInterval", "1", "PacketInterval", "4");
-                try
-                {
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178123456&csn=311SOOP123456&"), 15);
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178123456&csn=311SOOP123456&fcc=23438&vol=12800&da1v=12800&c1v=4266&c2v=4266&c3v=4266&amps=1500&da1c=1500&temp=77&cl=3&nam=TelteLioTLB&"), 15);
-                    var status = PowerSystemGlobals.WcfStatus;
-                    Assert.Equal(BatteryType.TelteLio, status.BatteryType);
-                    Assert.Equal(3, status.ChargeLevel);
-                    Assert.True(status.Charging);
-                    Assert.Equal("02:05", status.RemainingTime);
-                    Assert.Equal(77, status.BatteryTemperature);
-                    Assert.Equal(1500, status.OutLoadCurrent);
-                    Assert.Equal("3116178123456", status.ModelNumber);
-                    Assert.Equal("311SOOP123456", status.WorkStation);
-                    Assert.Equal("12#34#56", status.SerialNumber);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178123456&csn=311SOOP123456&"), 15);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178123456&csn=311SOOP123456&fcc=23438&vol=12800&da1v=12800&c1v=4266&c2v=4266&c3v=4266&amps=1500&da1c=1500&temp=77&cl=3&nam=TelteLioTLB&"), 15);
+                var status = PowerSystemGlobals.WcfStatus;
+                Assert.Equal(BatteryType.TelteLio, status.BatteryType);
+                Assert.Equal(3, status.ChargeLevel);
+                Assert.True(status.Charging);
+                Assert.Equal("02:05", status.RemainingTime);
+                Assert.Equal(77, status.BatteryTemperature);
+                Assert.Equal(1500, status.OutLoadCurrent);
+                Assert.Equal("3116178123456", status.ModelNumber);
+                Assert.Equal("311SOOP123456", status.WorkStation);
+                Assert.Equal("12#34#56", status.SerialNumber);
 
-                    // "(NAK" leaves the unit on mains; off mains at 3 % it is shut down, once.
-                    File.WriteAllText(unit.ReplyFile, replies.Replace("QMOD\\r\\x8f\\x030 (L", "QMOD\\r\\x8f\\x030 (NAK"));
-                    Thread.Sleep(8000);
-                    Assert.True(status.Charging);
-                    Assert.False(File.Exists(shutDownLog));
-                    File.WriteAllText(unit.ReplyFile, replies.Replace("QMOD\\r\\x8f\\x030 (L", "QMOD\\r\\x8f\\x030 (B"));
-                    ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 10);
-                    Thread.Sleep(8000);
-                    Assert.Single(File.ReadAllLines(shutDownLog));
-                }
-                finally
-                {
-                    ZalraRiaStart.Stop(service);
-                }
-            }
+                // "(NAK" leaves the unit on mains; off mains at 3 % it is shut down, once.
+                File.WriteAllText(unit.ReplyFile, replies.Replace("QMOD\\r\\x8f\\x030 (L", "QMOD\\r\\x8f\\x030 (NAK"));
+                Thread.Sleep(8000);
+                Assert.True(status.Charging);
+                Assert.False(File.Exists(shutDownLog));
+                File.WriteAllText(unit.ReplyFile, replies.Replace("QMOD\\r\\x8f\\x030 (L", "QMOD\\r\\x8f\\x030 (B"));
+                ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 10);
+                Thread.Sleep(8000);
+                Assert.Single(File.ReadAllLines(shutDownLog));
+            });
         }
 
         [Fact]
         public void MobiusUnitIsMonitoredAndCountsDown()
         {
             var replies = Example("mobius.replies");
-            using (var server = new HttpFolder())
-            using (var unit = new DeviceStandIn("hid", replies))
+            ZalraRiaStart.Monitor("Mobius", "2222", "0001", 65, replies, 2, (server, unit, shutDownLog) =>
             {
-                Environment.SetEnvironmentVariable("HID_DEVICES", "2222:0001:65:" + unit.Link);
-                var shutDownLog = ZalraRiaStart.ShutDownLog(unit.Folder);
-                var service = ZalraRiaStart.Start("PowerSystem", "Mobius", "Vid", "2222", "Pid", "0001",
-                    "Apdmz", server.Url, "GetDataInterval", "1", "PacketInterval", "2");
-                try
-                {
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=17&ipc=1&bsn=3116178000777&csn=311SOOP000777&"), 10);
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178000777&csn=311SOOP000777&fcc=23438&vol=12800&c1v=4266&c2v=4267&c3v=4267&amps=1500&temp=25&cl=80&"), 10);
-                    var status = PowerSystemGlobals.WcfStatus;
-                    Assert.Equal(BatteryType.Mobius, status.BatteryType);
-                    Assert.Equal(80, status.ChargeLevel);
-                    Assert.Equal("02:05", status.RemainingTime);
-                    Assert.True(status.Charging);
-                    Assert.Equal(150, status.CountDownTimer);
-                    Assert.Equal(1500, status.OutLoadCurrent);
-                    Assert.Equal("3116178000777", status.SerialNumber);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=17&ipc=1&bsn=3116178000777&csn=311SOOP000777&"), 10);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178000777&csn=311SOOP000777&fcc=23438&vol=12800&c1v=4266&c2v=4267&c3v=4267&amps=1500&temp=25&cl=80&"), 10);
+                var status = PowerSystemGlobals.WcfStatus;
+                Assert.Equal(BatteryType.Mobius, status.BatteryType);
+                Assert.Equal(80, status.ChargeLevel);
+                Assert.Equal("02:05", status.RemainingTime);
+                Assert.True(status.Charging);
+                Assert.Equal(150, status.CountDownTimer);
+                Assert.Equal(1500, status.OutLoadCurrent);
+                Assert.Equal("3116178000777", status.SerialNumber);
 
-                    // A count-down that is not a number reads as 150; below 120 the battery is out,
-                    // back over 120 it is in again.
-                    Func<string, string> countDown = value => replies.Replace("MCB:CountDownTimer 150", "MCB:CountDownTimer " + value);
-                    File.WriteAllText(unit.ReplyFile, countDown("--"));
-                    Thread.Sleep(2500);
-                    Assert.Equal(150, status.CountDownTimer);
-                    File.WriteAllText(unit.ReplyFile, countDown("100"));
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=18&ipc=1&bsn=3116178000777&csn=311SOOP000777&cdt=100&"), 5);
-                    File.WriteAllText(unit.ReplyFile, countDown("150"));
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=19&"), 5);
-                    Assert.Single(System.Text.RegularExpressions.Regex.Matches(server.Log, "a=18&"));
+                // A count-down that is not a number reads as 150; below 120 the battery is out,
+                // back over 120 it is in again.
+                Func<string, string> countDown = value => replies.Replace("MCB:CountDownTimer 150", "MCB:CountDownTimer " + value);
+                File.WriteAllText(unit.ReplyFile, countDown("--"));
+                Thread.Sleep(2500);
+                Assert.Equal(150, status.CountDownTimer);
+                File.WriteAllText(unit.ReplyFile, countDown("100"));
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=18&ipc=1&bsn=3116178000777&csn=311SOOP000777&cdt=100&"), 5);
+                File.WriteAllText(unit.ReplyFile, countDown("150"));
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=1&a=19&"), 5);
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(server.Log, "a=18&"));
 
-                    // Below 31 the workstation is shut down, once; below 3 the unit is told to shut
-                    // down and the transport is closed.
-                    File.WriteAllText(unit.ReplyFile, countDown("25"));
-                    ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 5);
-                    Thread.Sleep(2500);
-                    Assert.Single(File.ReadAllLines(shutDownLog));
-                    File.WriteAllText(unit.ReplyFile, countDown("2"));
-                    ZalraRiaStart.WaitFor(() => PowerSystemGlobals.HidUsb.Disposed, 5);
-                }
-                finally
-                {
-                    ZalraRiaStart.Stop(service);
-                }
-            }
+                // Below 31 the workstation is shut down, once; below 3 the unit is told to shut
+                // down and the transport is closed.
+                File.WriteAllText(unit.ReplyFile, countDown("25"));
+                ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 5);
+                Thread.Sleep(2500);
+                Assert.Single(File.ReadAllLines(shutDownLog));
+                File.WriteAllText(unit.ReplyFile, countDown("2"));
+                ZalraRiaStart.WaitFor(() => PowerSystemGlobals.HidUsb.Disposed, 5);
+            });
         }
 
         [Fact]
         public void TrippLiteUnitIsReadThroughTlwinhid()
         {
             var usages = Example("trippLite.usages");
-            using (var server = new HttpFolder())
-            using (var unit = new DeviceStandIn("hid", ""))
+            ZalraRiaStart.Monitor("TrippLite", "09AE", "3107", 65, "", 4, (server, unit, shutDownLog) =>
             {
                 var usageFile = Path.Combine(unit.Folder, "usages.txt");
                 File.WriteAllText(usageFile, usages);
                 Environment.SetEnvironmentVariable("TLWINHID_USAGES", usageFile);
-                Environment.SetEnvironmentVariable("HID_DEVICES", "09AE:3107:65:" + unit.Link);
-                var shutDownLog = ZalraRiaStart.ShutDownLog(unit.Folder);
-                var service = ZalraRiaStart.Start("PowerSystem", "TrippLite", "Vid", "09AE", "Pid", "3107",
-                    "Apdmz", server.Url, "GetDataInterval", "1", "PacketInterval", "4");
-                try
-                {
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178911&csn=311SOOP911&"), 10);
-                    ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178911&csn=311SOOP911&fcc=200&vol=13&c1v=4&c2v=4&c3v=4&amps=15&temp=-10&cl=50&"), 10);
-                    var status = PowerSystemGlobals.WcfStatus;
-                    Assert.Equal(BatteryType.TrippLite, status.BatteryType);
-                    Assert.Equal(50, status.ChargeLevel);
-                    Assert.True(status.Charging);
-                    // On mains the time is 1092 minutes scaled by the charge; 250 K is -10 °F.
-                    Assert.Equal("09:06", status.RemainingTime);
-                    Assert.Equal(-10, status.BatteryTemperature);
-                    Assert.Equal("7", status.ModelNumber);
-                    Assert.False(File.Exists(shutDownLog));
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178911&csn=311SOOP911&"), 10);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178911&csn=311SOOP911&fcc=200&vol=13&c1v=4&c2v=4&c3v=4&amps=15&temp=-10&cl=50&"), 10);
+                var status = PowerSystemGlobals.WcfStatus;
+                Assert.Equal(BatteryType.TrippLite, status.BatteryType);
+                Assert.Equal(50, status.ChargeLevel);
+                Assert.True(status.Charging);
+                // On mains the time is 1092 minutes scaled by the charge; 250 K is -10 °F.
+                Assert.Equal("09:06", status.RemainingTime);
+                Assert.Equal(-10, status.BatteryTemperature);
+                Assert.Equal("7", status.ModelNumber);
+                Assert.False(File.Exists(shutDownLog));
 
-                    // Off mains the device's run time (240 s) is shown, and at 3 % the workstation
-                    // is shut down, once.
-                    File.WriteAllText(usageFile, usages.Replace("85,66 50", "85,66 3").Replace("85,D0 1", "85,D0 0"));
-                    ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 10);
-                    Assert.Equal("00:04", status.RemainingTime);
-                    Thread.Sleep(7000);
-                    Assert.Single(File.ReadAllLines(shutDownLog));
-                }
-                finally
-                {
-                    ZalraRiaStart.Stop(service);
-                }
-            }
+                // Off mains the device's run time (240 s) is shown, and at 3 % the workstation
+                // is shut down, once.
+                File.WriteAllText(usageFile, usages.Replace("85,66 50", "85,66 3").Replace("85,D0 1", "85,D0 0"));
+                ZalraRiaStart.WaitFor(() => File.Exists(shutDownLog), 10);
+                Assert.Equal("00:04", status.RemainingTime);
+                Thread.Sleep(7000);
+                Assert.Single(File.ReadAllLines(shutDownLog));
+            });
         }
 
         [Fact]

@@ -93,7 +93,7 @@ namespace HidUsb.Alnevex.Transport.Usb
             while (!Disposed)
             {
                 Thread.Sleep(500);
-                if (present == Present) continue;
+                if (Disposed || present == Present) continue;
                 present = !present;
                 Notify?.Invoke(this, new TransportStateEventArgs(present ? ConnectionStatus.Connected : ConnectionStatus.Disconnected));
             }
