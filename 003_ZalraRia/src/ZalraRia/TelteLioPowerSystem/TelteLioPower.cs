@@ -4,7 +4,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Timers;
-using HidUsb.Alnevex.Transport;
 using MelvaRio;
 using HidUsb.Alnevex.Transport.Response;
 using HidUsb.Alnevex.Transport.Enumerations;

@@ -5,8 +5,6 @@ using System.Timers;
 using HCINT350SLib;
 using HCINT350SLib.Datasource;
 using HCINT350SLib.Messages;
-using HidUsb.Alnevex.Common;
-using HidUsb.Alnevex.Transport;
 using HidUsb.Alnevex.Transport.Enumerations;
 using HidUsb.Alnevex.Transport.EventArguments;
 using HidUsb.Alnevex.Transport.Response;
