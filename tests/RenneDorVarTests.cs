@@ -16,11 +16,25 @@ namespace Tests
         static string Line(string command, string reply) =>
             string.Concat(RenneDorVar.FromHex(command).TakeWhile(b => b != 0x0d).Select(b => $"\\x{b:x2}")) + " " + reply + "\n";
 
-        static DeviceStandIn Battery(string replies)
+        /// <summary>
+        /// Plays the battery on the registered port, connects to it, runs the job and closes the port.
+        /// </summary>
+        static void Connected(string replies, Action<DeviceStandIn> job)
         {
             Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_0451&PID_3410\test\Device Parameters")
                 .SetValue("PortName", Port);
-            return new DeviceStandIn("serial", "Z-1 Z-1 OK\n" + Line(RenneDorVar.BatteryCurrentCommand, "G2=1.5") + replies, link: Port);
+            using (var battery = new DeviceStandIn("serial", "Z-1 Z-1 OK\n" + Line(RenneDorVar.BatteryCurrentCommand, "G2=1.5") + replies, link: Port))
+            {
+                try
+                {
+                    Assert.True(RenneDorVar.Connect());
+                    job(battery);
+                }
+                finally
+                {
+                    RenneDorVar.ClosePort();
+                }
+            }
         }
 
         [Fact]
@@ -39,29 +53,21 @@ namespace Tests
                           + Line(RenneDorVar.BatteryLoadCorrectedCurrentCommand, "G65=2")
                           + Line(RenneDorVar.BatteryVoltageCommand, "G1=12.6")
                           + Line(RenneDorVar.BatteryLoadPowerWatts, "G44=18.9");
-            using (Battery(replies))
+            Connected(replies, battery =>
             {
-                try
-                {
-                    Assert.True(RenneDorVar.Connect());
-                    Assert.Equal(31.46, RenneDorVar.Temperature);
-                    Assert.Equal(120, RenneDorVar.CycleCount);
-                    Assert.Equal(80, RenneDorVar.BatteryCapacity);
-                    Assert.True(RenneDorVar.Chargining);
-                    Assert.Equal(80, RenneDorVar.BatteryPercentageRemaining);
-                    Assert.Equal(180, RenneDorVar.BatteryTimeRemaining);
-                    Assert.Equal(90, RenneDorVar.TimeToChargeComplete, 6);
-                    Assert.Equal(90, RenneDorVar.BatteryHealth);
-                    Assert.Equal(1.5, RenneDorVar.BatteryAmps);
-                    Assert.Equal(12.6, RenneDorVar.BatteryVolts);
-                    Assert.Equal(18.9, RenneDorVar.BatteryWattHours);
-                    Assert.Equal(6, RenneDorVar.AmpHours);
-                }
-                finally
-                {
-                    RenneDorVar.ClosePort();
-                }
-            }
+                Assert.Equal(31.46, RenneDorVar.Temperature);
+                Assert.Equal(120, RenneDorVar.CycleCount);
+                Assert.Equal(80, RenneDorVar.BatteryCapacity);
+                Assert.True(RenneDorVar.Chargining);
+                Assert.Equal(80, RenneDorVar.BatteryPercentageRemaining);
+                Assert.Equal(180, RenneDorVar.BatteryTimeRemaining);
+                Assert.Equal(90, RenneDorVar.TimeToChargeComplete, 6);
+                Assert.Equal(90, RenneDorVar.BatteryHealth);
+                Assert.Equal(1.5, RenneDorVar.BatteryAmps);
+                Assert.Equal(12.6, RenneDorVar.BatteryVolts);
+                Assert.Equal(18.9, RenneDorVar.BatteryWattHours);
+                Assert.Equal(6, RenneDorVar.AmpHours);
+            });
         }
 
         [Fact]
@@ -75,27 +81,19 @@ namespace Tests
                           + Line(RenneDorVar.AHRatingCommand, "G10=10")
                           + Line(RenneDorVar.ChargeStateCommand, "G32=6")
                           + Line(RenneDorVar.TopChargeTimeCommand, "G30=0");
-            using (var battery = Battery(replies))
+            Connected(replies, battery =>
             {
-                try
-                {
-                    Assert.True(RenneDorVar.Connect());
-                    // Another id's prefix: TryParse reads 0, Double.Parse throws.
-                    Assert.Equal(0, RenneDorVar.Temperature);
-                    Assert.Throws<FormatException>(() => RenneDorVar.BatteryCapacity);
-                    Assert.Equal(100, RenneDorVar.BatteryHealth);
-                    Assert.Equal(1500, RenneDorVar.BatteryTimeRemaining, 6);
+                // Another id's prefix: TryParse reads 0, Double.Parse throws.
+                Assert.Equal(0, RenneDorVar.Temperature);
+                Assert.Throws<FormatException>(() => RenneDorVar.BatteryCapacity);
+                Assert.Equal(100, RenneDorVar.BatteryHealth);
+                Assert.Equal(1500, RenneDorVar.BatteryTimeRemaining, 6);
 
-                    System.IO.File.WriteAllText(battery.ReplyFile, replies.Replace("G61=5.5", "G61=-3").Replace("G47=80", "G63=50"));
-                    Assert.Equal(0, RenneDorVar.BatteryTimeRemaining);
-                    // Below charge state 7 no time to full charge is estimated.
-                    Assert.Equal(0, RenneDorVar.TimeToChargeComplete);
-                }
-                finally
-                {
-                    RenneDorVar.ClosePort();
-                }
-            }
+                System.IO.File.WriteAllText(battery.ReplyFile, replies.Replace("G61=5.5", "G61=-3").Replace("G47=80", "G63=50"));
+                Assert.Equal(0, RenneDorVar.BatteryTimeRemaining);
+                // Below charge state 7 no time to full charge is estimated.
+                Assert.Equal(0, RenneDorVar.TimeToChargeComplete);
+            });
         }
 
         [Fact]
