@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.ServiceModel;
 using System.ServiceProcess;
@@ -44,6 +45,17 @@ namespace ZalraRia
 
         private static string PowerSystem => ConfigurationManager.AppSettings["PowerSystem"];
 
+        /// <summary>
+        /// Each power system's entry and its Shutdown, by the PowerSystem setting.
+        /// </summary>
+        private static readonly Dictionary<string, (Action Start, Action Stop)> Systems = new Dictionary<string, (Action, Action)>
+        {
+            { "Mobius", (MobiusPower.ProcessMobiusPower, MobiusPower.Shutdown) },
+            { "TelteLio", (TelteLioPower.ProcessTelteLio, TelteLioPower.Shutdown) },
+            { "TrippLite350", (TrippLite350Power.ProcessTripLite, TrippLite350Power.Shutdown) },
+            { "TrippLite", (TrippLitePower.ProcessTripLite, TrippLitePower.Shutdown) },
+        };
+
         protected override void OnStart(string[] args)
         {
             _host = new ServiceHost(typeof(StatusService));
@@ -55,40 +67,14 @@ namespace ZalraRia
             PowerSystemGlobals.HidUsb.Connect();
             PowerSystemGlobals.Msg("ZalraRia " + PowerSystemGlobals.GetVersion() + " monitors " + PowerSystem);
 
-            switch (PowerSystem)
-            {
-                case "Mobius":
-                    MobiusPower.ProcessMobiusPower();
-                    break;
-                case "TelteLio":
-                    TelteLioPower.ProcessTelteLio();
-                    break;
-                case "TrippLite350":
-                    TrippLite350Power.ProcessTripLite();
-                    break;
-                case "TrippLite":
-                    TrippLitePower.ProcessTripLite();
-                    break;
-            }
+            if (Systems.TryGetValue(PowerSystem ?? "", out var system))
+                system.Start();
         }
 
         protected override void OnStop()
         {
-            switch (PowerSystem)
-            {
-                case "Mobius":
-                    MobiusPower.Shutdown();
-                    break;
-                case "TelteLio":
-                    TelteLioPower.Shutdown();
-                    break;
-                case "TrippLite350":
-                    TrippLite350Power.Shutdown();
-                    break;
-                case "TrippLite":
-                    TrippLitePower.Shutdown();
-                    break;
-            }
+            if (Systems.TryGetValue(PowerSystem ?? "", out var system))
+                system.Stop();
             PowerSystemGlobals.HidUsb?.Dispose();
             _host?.Close();
         }
