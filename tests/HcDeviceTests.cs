@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using HCINT350SLib;
@@ -59,6 +60,16 @@ namespace Tests
                 Assert.Equal(60, device.Temperature.NominalFrequency);
                 Assert.Equal(4660, device.DeviceID.Value);
             }
+        }
+
+        [Fact]
+        public void TheReadThreadEndsWhenTheUnitIsUnplugged()
+        {
+            HidDataSource source;
+            using (var unit = new DeviceStandIn("hid", Replies, 9))
+                source = (HidDataSource)Refreshed(unit).DataSource;
+            var thread = (Thread)typeof(HidDataSource).GetProperty("ReadThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(source);
+            Assert.True(thread.Join(5000));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 using TeldaRa;
 using Xunit;
@@ -23,6 +25,8 @@ namespace Tests
         {
             Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_0451&PID_3410\test\Device Parameters")
                 .SetValue("PortName", Port);
+            // An instance without Device Parameters has no port.
+            Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\VID_0451&PID_3410\bare");
             using (var battery = new DeviceStandIn("serial", "Z-1 Z-1 OK\n" + Line(RenneDorVar.BatteryCurrentCommand, "G2=1.5") + replies, link: Port))
             {
                 try
@@ -53,6 +57,10 @@ namespace Tests
                           + Line(RenneDorVar.BatteryLoadCorrectedCurrentCommand, "G65=2")
                           + Line(RenneDorVar.BatteryVoltageCommand, "G1=12.6")
                           + Line(RenneDorVar.BatteryLoadPowerWatts, "G44=18.9");
+            // The replies' decimal point holds under a culture that writes a comma.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
             Connected(replies, battery =>
             {
                 Assert.Equal(31.46, RenneDorVar.Temperature);
@@ -68,6 +76,11 @@ namespace Tests
                 Assert.Equal(18.9, RenneDorVar.BatteryWattHours);
                 Assert.Equal(6, RenneDorVar.AmpHours);
             });
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            }
         }
 
         [Fact]

@@ -354,7 +354,9 @@ namespace Tests
 
             Assert.NotEqual("type=7&cl=50", secret);
             Assert.Equal("type=7&cl=50", des.Decrypt(secret, "12345678"));
-            Assert.NotEqual("type=7&cl=50", des.Decrypt(secret, "87654321"));
+            // A failure gives no text in the place of the result.
+            Assert.Null(des.Decrypt(secret, "87654321"));
+            Assert.Null(des.Encrypt("type=7&cl=50", "1234"));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.IO.Ports;
 using System.Threading;
@@ -37,7 +38,7 @@ namespace TeldaRa
             // any separator character.
             var reg = new Regex(string.Format(@"^VID_{0}.PID_{1}", VID, PID), RegexOptions.IgnoreCase);
             var comports = new List<String> { };
-            var rk = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            using (var rk = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum"))
             foreach (var sk1 in rk.GetSubKeyNames())
             {
                 using (var rk2 = rk.OpenSubKey(sk1))
@@ -50,11 +51,12 @@ namespace TeldaRa
                             {
                                 foreach (var sk3 in rk3.GetSubKeyNames())
                                 {
-                                    // Every instance under a matching device key must have a
-                                    // "Device Parameters" subkey, or OpenSubKey returns null and
-                                    // this line throws.
-                                    using (var rk4 = rk3.OpenSubKey(sk3).OpenSubKey("Device Parameters"))
-                                        comports.Add((string)rk4.GetValue("PortName"));
+                                    // An instance without a "Device Parameters" subkey has no
+                                    // port and is skipped.
+                                    using (var instance = rk3.OpenSubKey(sk3))
+                                    using (var rk4 = instance.OpenSubKey("Device Parameters"))
+                                        if (rk4 != null)
+                                            comports.Add((string)rk4.GetValue("PortName"));
                                 }
                             }
                         }
@@ -185,6 +187,10 @@ namespace TeldaRa
         /// </summary>
         static double lastSLAMinutes = 0;
         static DateTime lastSLAMinuteCheck = DateTime.Now;
+        /// <summary>
+        /// The first state-9 estimate, kept between calls of TimeToChargeComplete.
+        /// </summary>
+        static double SavedMins = 0.0;
 
         #endregion
 
@@ -241,7 +247,7 @@ namespace TeldaRa
                 decimal temp;
                 // TryParse leaves temp at 0 when the reply does not parse, including the "0" that
                 // ReadPort returns on timeout.
-                decimal.TryParse(FormatData(tempString, 47), out temp);
+                decimal.TryParse(FormatData(tempString, 47), NumberStyles.Number, CultureInfo.InvariantCulture, out temp);
                 double TempValue = (double)(Math.Round(temp, 2));
                 return TempValue;
             }
@@ -258,7 +264,7 @@ namespace TeldaRa
                 int.TryParse(FormatData(TotalDischarges, 66), out TotalDischargesInt);
 
                 double AvgDischgargeInt = 0;
-                double.TryParse(FormatData(AvgDischargeLevel, 68), out AvgDischgargeInt);
+                double.TryParse(FormatData(AvgDischargeLevel, 68), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out AvgDischgargeInt);
 
                 // Scales discharges by the depth not reached; e.g. 200 discharges at an average
                 // level of 40 gives 200 * 0.6 = 120.
@@ -278,7 +284,7 @@ namespace TeldaRa
         {
             // Double.Parse throws on a reply it cannot parse; several getters below share this,
             // unlike Temperature and CycleCount, which fall back to 0.
-            get { return Double.Parse(FormatData(GetResult(BatteryCapacityCommand), 63)); }
+            get { return Double.Parse(FormatData(GetResult(BatteryCapacityCommand), 63), CultureInfo.InvariantCulture); }
         }
 
         public static bool Chargining
@@ -286,7 +292,7 @@ namespace TeldaRa
             get
             {
                 var Chargining = false;
-                if (Double.Parse(FormatData(GetResult(ChargeFlagCommand), 69)) != 0)
+                if (Double.Parse(FormatData(GetResult(ChargeFlagCommand), 69), CultureInfo.InvariantCulture) != 0)
                 {
                     Chargining = true;
                 }
@@ -303,9 +309,9 @@ namespace TeldaRa
                 var ChargeState = GetResult(ChargeStateCommand);
 
                 // Topping time is read in seconds; dividing by 3600 turns it into hours.
-                double topping = Double.Parse(FormatData(TopingTime, 30));
+                double topping = Double.Parse(FormatData(TopingTime, 30), CultureInfo.InvariantCulture);
                 double capacity = BatteryCapacity;
-                double charge = Double.Parse(FormatData(ChargeState, 32));
+                double charge = Double.Parse(FormatData(ChargeState, 32), CultureInfo.InvariantCulture);
 
                 if (Chemistry == "LiFE" && charge == 9 && capacity < 100)
                 {
@@ -329,8 +335,8 @@ namespace TeldaRa
                 var batteryAmpHours = GetResult(AmpHoursCommand);
                 var batteryLoadCorrectedCurrent = GetResult(BatteryLoadCorrectedCurrentCommand);
 
-                double amphours = double.Parse(FormatData(batteryAmpHours, 61));
-                double currentOut = Math.Abs(double.Parse(FormatData(batteryLoadCorrectedCurrent, 65)));
+                double amphours = double.Parse(FormatData(batteryAmpHours, 61), CultureInfo.InvariantCulture);
+                double currentOut = Math.Abs(double.Parse(FormatData(batteryLoadCorrectedCurrent, 65), CultureInfo.InvariantCulture));
                 // Floors the draw at 0.22 A so an idle or zero reading cannot divide by zero; e.g.
                 // 5.5 Ah at 0.1 A is treated as 5.5 / 0.22 * 60 = 1500 minutes.
                 if (currentOut < .22) currentOut = .22;
@@ -351,17 +357,16 @@ namespace TeldaRa
                 var batteryChargeState = GetResult(ChargeStateCommand);
                 var batteryCurrent = GetResult(BatteryCurrentCommand);
 
-                double batteryRating = double.Parse(FormatData(batteryAHRating, 10));
-                double batteryHealth = double.Parse(FormatData(batteryQuality, 64));
-                double batteryCapacity = double.Parse(FormatData(batteryAmpHours, 61));
-                double timecalc = double.Parse(FormatData(batteryLoadCorrectedCurrent, 65));
-                double ChargeCheck = double.Parse(FormatData(batteryChargeState, 32));
-                double batteryCurrentOut = double.Parse(FormatData(batteryCurrent, 2));
+                double batteryRating = double.Parse(FormatData(batteryAHRating, 10), CultureInfo.InvariantCulture);
+                double batteryHealth = double.Parse(FormatData(batteryQuality, 64), CultureInfo.InvariantCulture);
+                double batteryCapacity = double.Parse(FormatData(batteryAmpHours, 61), CultureInfo.InvariantCulture);
+                double timecalc = double.Parse(FormatData(batteryLoadCorrectedCurrent, 65), CultureInfo.InvariantCulture);
+                double ChargeCheck = double.Parse(FormatData(batteryChargeState, 32), CultureInfo.InvariantCulture);
+                double batteryCurrentOut = double.Parse(FormatData(batteryCurrent, 2), CultureInfo.InvariantCulture);
 
                 double pct = BatteryPercentageRemaining;
                 string chem = Chemistry;
                 double OutMins = 0.0;
-                double SavedMins = 0.0;
 
                 // Charge states of 7 and above estimate minutes to full from the Ah still missing
                 // over the load-corrected current; e.g. rating 10, health 0.9, amp hours 6,
@@ -376,8 +381,7 @@ namespace TeldaRa
                 }
                 if (ChargeCheck == 9)
                 {
-                    // SavedMins is a local set to 0 just above, so on every call it takes this
-                    // call's OutMins and the clamp below never lowers the value.
+                    // The first state-9 estimate caps the later state-9 reads.
                     if (SavedMins == 0) SavedMins = OutMins;
                     if (OutMins > SavedMins) OutMins = SavedMins;
                 }
@@ -426,7 +430,7 @@ namespace TeldaRa
         {
             get
             {
-                double batteryQuality = double.Parse(FormatData(GetResult(BatteryQualityCommand), 64));
+                double batteryQuality = double.Parse(FormatData(GetResult(BatteryQualityCommand), 64), CultureInfo.InvariantCulture);
                 // Quality is a fraction; capping at 1 keeps the reported health at or below 100
                 // percent.
                 if (batteryQuality > 1)
@@ -441,22 +445,22 @@ namespace TeldaRa
         
         public static double BatteryAmps
         {
-            get { return Double.Parse(FormatData(GetResult(BatteryCurrentCommand), 2)); }
+            get { return Double.Parse(FormatData(GetResult(BatteryCurrentCommand), 2), CultureInfo.InvariantCulture); }
         }
         
         public static double BatteryVolts
         {
-            get { return Double.Parse(FormatData(GetResult(BatteryVoltageCommand), 1)); }
+            get { return Double.Parse(FormatData(GetResult(BatteryVoltageCommand), 1), CultureInfo.InvariantCulture); }
         }
         
         public static double BatteryWattHours
         {
-            get { return Double.Parse(FormatData(GetResult(BatteryLoadPowerWatts), 44)); }
+            get { return Double.Parse(FormatData(GetResult(BatteryLoadPowerWatts), 44), CultureInfo.InvariantCulture); }
         }
 
         public static double AmpHours
         {
-            get { return Double.Parse(FormatData(GetResult(AmpHoursCommand), 61)); }
+            get { return Double.Parse(FormatData(GetResult(AmpHoursCommand), 61), CultureInfo.InvariantCulture); }
         }
 
         #endregion

@@ -99,18 +99,20 @@ namespace MelvaRio
                 // Returns null when any step throws, so callers must handle a null Status rather
                 // than rely on defaults.
                 retVal = channel.GetStatus();
+                ((ICommunicationObject)channel).Close();
             }
             catch (Exception eX)
             {
                 // Failures are logged and swallowed here. Writing the entry needs the event source
                 // to exist or be creatable, or this call throws out of the catch.
-                System.Diagnostics.EventLog.WriteEntry("ZalraRiaMonitor", string.Format("{0} \\n {1}", eX.Message, eX.StackTrace));
+                System.Diagnostics.EventLog.WriteEntry("ZalraRiaMonitor", string.Format("{0} \n {1}", eX.Message, eX.StackTrace));
             }
             finally
             {
                 if (channel != null)
                 {
-                    // Clearing the local reference does not close or abort the channel.
+                    // A channel that did not close above is aborted, so none stays open.
+                    ((ICommunicationObject)channel).Abort();
                     channel = null;
                 }
             }

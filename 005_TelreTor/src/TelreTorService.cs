@@ -81,6 +81,7 @@ namespace TelreTor
             try
             {
                 var tempDirectory = GetTemporaryDirectory();
+                Directory.Delete(tempDirectory);
                 string[] directoryInfo = tempDirectory.Split(new char[] { '\\' });
                 tempDirectory = tempDirectory.Replace(String.Format("\\{0}", directoryInfo[directoryInfo.Length - 1]), "");
                 var tempFiles = Directory.GetFiles(tempDirectory).ToList();
@@ -165,7 +166,7 @@ namespace TelreTor
             {
                 try
                 {
-                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
+                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
                 }
                 catch
                 { }
@@ -218,7 +219,7 @@ namespace TelreTor
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
+                EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
                 return false;
             }
 
@@ -234,6 +235,7 @@ namespace TelreTor
                     var request = (HttpWebRequest)HttpWebRequest.Create(url);
                     request.Timeout = 10000;
                     var response = (HttpWebResponse)request.GetResponse();
+                    response.Close();
                     if (response.ContentLength <= 0)
                     {
                         return false;
@@ -343,7 +345,7 @@ namespace TelreTor
                                     }
                                     catch (Exception e)
                                     {
-                                        EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", e.Message, e.StackTrace), EventLogEntryType.Error);
+                                        EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", e.Message, e.StackTrace), EventLogEntryType.Error);
                                         if (user.IsInRole(WindowsBuiltInRole.Administrator))
                                         {
                                             isAdmin = true;
@@ -363,7 +365,7 @@ namespace TelreTor
                     }
                 } catch(Exception ex)
                 {
-                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
+                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
                     zalraRiaService.Stop();
                     zalraRiaService.Refresh();
                 }
@@ -388,7 +390,7 @@ namespace TelreTor
                     catch (Exception ex)
                     {
                         i++;
-                        EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
+                        EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
                     }
                 }
 
@@ -399,7 +401,7 @@ namespace TelreTor
                 }
                 catch (Exception ex)
                 {
-                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
+                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
 
                 }
                 zalraRiaService.Start();
@@ -407,7 +409,7 @@ namespace TelreTor
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
+                EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
             }
             finally
             {
@@ -434,6 +436,8 @@ namespace TelreTor
                             i.WorkingDirectory = monitorDirectory;
                             i.WindowStyle = ProcessWindowStyle.Normal;
                             i.UserName = u;
+                            i.UseShellExecute = false;
+                            Process.Start(i);
 
                         });
 
@@ -441,7 +445,7 @@ namespace TelreTor
                 }
                 catch (Exception ex)
                 {
-                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \\n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
+                    EventLog.WriteEntry("ZalraRia Updater", string.Format("{0} \n {1}", ex.Message, ex.StackTrace), EventLogEntryType.Error);
 
                 }
             }

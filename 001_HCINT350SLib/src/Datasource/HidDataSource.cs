@@ -127,12 +127,12 @@ namespace HCINT350SLib.Datasource
         }
 
         /// <summary>
-        /// Loops until the thread is aborted; each read blocks until a report comes, and failed
-        /// reads are dropped without notice.
+        /// Loops while the device is open and connected, or until the thread is aborted; each read
+        /// blocks until a report comes, and failed reads are dropped without notice.
         /// </summary>
         void ReadStart(HidDevice threadDevice)
         {
-            while (true == true)
+            while (threadDevice.IsOpen && threadDevice.IsConnected)
             {
                 var reportData = threadDevice.Read();
                 if (reportData.Status == HidDeviceData.ReadStatus.Success)

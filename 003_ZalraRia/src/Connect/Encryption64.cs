@@ -25,9 +25,9 @@ namespace Connect
                 System.Text.Encoding encoding = Encoding.UTF8;
                 return encoding.GetString(ms.ToArray());
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                return e.Message;
+                return null;
             }
         }
 
@@ -44,9 +44,9 @@ namespace Connect
                 cs.FlushFinalBlock();
                 return Convert.ToBase64String(ms.ToArray());
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                return e.Message;
+                return null;
             }
         }
     }
