@@ -64,15 +64,18 @@ namespace Tests
         /// them and runs the job, which gets the server, the unit and the ShutDown log.
         /// </summary>
         public static void Monitor(string system, string vid, string pid, int reportLength, string replies, int packetInterval,
-            Action<HttpFolder, DeviceStandIn, string> job)
+            Action<HttpFolder, DeviceStandIn, string> job, bool plugInAfterStart = false)
         {
             using (var server = new HttpFolder())
             using (var unit = new DeviceStandIn("hid", replies, reportLength))
             {
-                Environment.SetEnvironmentVariable("HID_DEVICES", $"{vid}:{pid}:{reportLength}:{unit.Link}");
+                var path = plugInAfterStart ? unit.Link + "-plugged" : unit.Link;
+                Environment.SetEnvironmentVariable("HID_DEVICES", $"{vid}:{pid}:{reportLength}:{path}");
                 var shutDownLog = ShutDownLog(unit.Folder);
                 var service = Start("PowerSystem", system, "Vid", vid, "Pid", pid, "Apdmz", server.Url,
                     "GetDataInterval", "1", "PacketInterval", packetInterval.ToString());
+                if (plugInAfterStart)
+                    System.Diagnostics.Process.Start("ln", $"-s \"{unit.Link}\" \"{path}\"").WaitForExit();
                 try
                 {
                     job(server, unit, shutDownLog);
@@ -117,7 +120,8 @@ namespace Tests
         [Fact]
         public void TrippLite350UnitIsMonitoredThroughHcDevice()
         {
-            // Each packet tick restarts the 10 s refresh, so refreshes come every 11 s.
+            // The unit is plugged in after the start. Each packet tick restarts the 10 s refresh,
+            // so refreshes come every 11 s.
             ZalraRiaStart.Monitor("TrippLite350", "09AE", "3016", 9, Unit, 11, (server, unit, shutDownLog) =>
             {
                 // Without a Status reply no refresh completes and no packet is sent.
@@ -148,17 +152,20 @@ namespace Tests
                 Assert.False(PowerSystemGlobals.WcfStatus.Charging);
                 Thread.Sleep(12000);
                 Assert.Equal(new[] { "/s /f /t 1" }, Array.ConvertAll(File.ReadAllLines(shutDownLog), l => l.Substring(20)));
-            });
+            }, plugInAfterStart: true);
         }
 
-        [Fact]
-        public void TrippLite350PacketIsEmptyWhileAValueIsMissingAndTheTransportIsRenewedAfterTen()
+        // A power system's timers keep the packet interval of their first use: that of its job.
+        [Theory]
+        [InlineData("TrippLite350Power", "11")]
+        [InlineData("TrippLitePower", "4")]
+        public void TrippLitePacketIsEmptyWhileAValueIsMissingAndTheTransportIsRenewedAfterTen(string system, string packetInterval)
         {
-            var power = typeof(ZalraRiaService).Assembly.GetType("ZalraRia.TrippLitePowerSystem.TrippLite350Power");
+            ZalraRiaStart.Settings("Vid", "09AE", "Pid", "3016", "PacketInterval", packetInterval);
+            var power = typeof(ZalraRiaService).Assembly.GetType("ZalraRia.TrippLitePowerSystem." + system);
             var flags = BindingFlags.NonPublic | BindingFlags.Static;
-            power.GetField("_tlDetail", flags).SetValue(null, new ZalraRia.TrippLitePowerSystem.TrippLiteDetail { ActualVoltage = "12", BatteryCurrent = "3" });
+            power.GetField("_tlDetail", flags).SetValue(null, new ZalraRia.TrippLitePowerSystem.TrippLiteDetail { ActualVoltage = "12", BatteryCurrent = "3", RemainingCapacity = "" });
             power.GetField("badPackets", flags).SetValue(null, 0);
-            ZalraRiaStart.Settings("Vid", "09AE", "Pid", "3016");
             var transport = PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(0x09AE, 0x3016);
             var build = power.GetMethod("BuildTrippLiteString", flags);
 
@@ -169,6 +176,39 @@ namespace Tests
             Assert.Equal("", build.Invoke(null, null));
             Assert.NotSame(transport, PowerSystemGlobals.HidUsb);
             Assert.True(transport.Disposed);
+            // The new transport reports to the power system, as the first one did.
+            Assert.NotNull(typeof(HidUsb.Alnevex.Transport.Usb.UsbInterface).GetField("Notify", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PowerSystemGlobals.HidUsb));
+            PowerSystemGlobals.HidUsb.Dispose();
+        }
+
+        [Fact]
+        public void PacketTimersRestartWhenAPacketFails()
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            var assembly = typeof(ZalraRiaService).Assembly;
+            using (var unit = new DeviceStandIn("hid", ""))
+            {
+                Environment.SetEnvironmentVariable("HID_DEVICES", "1111:0001:65:" + unit.Link);
+                ZalraRiaStart.Settings("GetDataInterval", "1", "PacketInterval", "4");
+                PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(0x1111, 0x0001);
+                PowerSystemGlobals.HidUsb.Connect();
+                // A TelteLio voltage with a fraction of a millivolt, and a Tripp Lite unit before
+                // its first read pass.
+                var telteLio = Activator.CreateInstance(assembly.GetType("ZalraRia.TelteLioPowerSystem.BatteryDetail"), true);
+                foreach (var (name, text) in new[] { ("BattSerial", "1"), ("WorkstationSerialNo", "1"), ("BatteryVoltage", "12805.5"),
+                             ("OutLoadCurrent", "1500"), ("UnitTemperature", "77"), ("BattChargeLevel", "80") })
+                    telteLio.GetType().GetProperty(name).SetValue(telteLio, text);
+                foreach (var (system, field, detail) in new[] { ("TelteLioPowerSystem.TelteLioPower", "_telteLioBattery", telteLio),
+                             ("TrippLitePowerSystem.TrippLitePower", "_tlDetail", new ZalraRia.TrippLitePowerSystem.TrippLiteDetail()) })
+                {
+                    var power = assembly.GetType("ZalraRia." + system);
+                    power.GetField(field, flags).SetValue(null, detail);
+                    power.GetMethod("PacketTimer_Elapsed", flags).Invoke(null, new object[] { null, null });
+                    Assert.True(((System.Timers.Timer)power.GetField("PacketTimer", flags).GetValue(null)).Enabled);
+                    power.GetMethod("Shutdown").Invoke(null, null);
+                }
+                PowerSystemGlobals.HidUsb.Dispose();
+            }
         }
 
         static string Example(string name) => File.ReadAllText(DeviceStandIn.Repo("examples/ZalraRia/" + name));
@@ -256,14 +296,15 @@ namespace Tests
                 File.WriteAllText(usageFile, usages);
                 Environment.SetEnvironmentVariable("TLWINHID_USAGES", usageFile);
                 ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?1&a=17&bsn=3116178911&csn=311SOOP911&"), 10);
-                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178911&csn=311SOOP911&fcc=200&vol=13&c1v=4&c2v=4&c3v=4&amps=15&temp=-10&cl=50&"), 10);
+                ZalraRiaStart.WaitFor(() => server.Log.Contains("GET /?type=7&ipc=1&a=0&bsn=3116178911&csn=311SOOP911&fcc=200&vol=13&c1v=4&c2v=4&c3v=4&amps=15&temp=77&cl=50&"), 10);
                 var status = PowerSystemGlobals.WcfStatus;
                 Assert.Equal(BatteryType.TrippLite, status.BatteryType);
                 Assert.Equal(50, status.ChargeLevel);
                 Assert.True(status.Charging);
-                // On mains the time is 1092 minutes scaled by the charge; 250 K is -10 °F.
+                // On mains the time is 1092 minutes scaled by the charge; 298 K, more than a
+                // byte holds, is 77 °F.
                 Assert.Equal("09:06", status.RemainingTime);
-                Assert.Equal(-10, status.BatteryTemperature);
+                Assert.Equal(77, status.BatteryTemperature);
                 Assert.Equal("7", status.ModelNumber);
                 Assert.False(File.Exists(shutDownLog));
 
@@ -311,10 +352,11 @@ namespace Tests
                 reply("BGT", "SE 300 XX999999 20240101 SLA 20 90 98");
                 Assert.Equal("3116178999999", value("BattSerial"));
 
-                // QGS: without "---.-" the capacity divides by the millivolts; °C to °F truncates.
+                // QGS: with a charger voltage, as with "---.-", the capacity is Wh over the volts;
+                // °C to °F truncates.
                 reply("QAV", "(230.0 12.70 12.80 000 000 1.500");
                 reply("QGS", "(230.0 000.0 50.0 -1.500 025 13.6 21.4 000 000");
-                Assert.Equal("23", value("BatteryCapacity"));
+                Assert.Equal("23438", value("BatteryCapacity"));
                 Assert.Equal("69", value("UnitTemperature"));
                 Assert.Equal("1500", value("OutLoadCurrent"));
             }
@@ -344,6 +386,24 @@ namespace Tests
             Assert.Equal("00:45", minutes.Invoke(null, new object[] { "45" }));
             Assert.Equal("02:05", minutes.Invoke(null, new object[] { "125" }));
             Assert.Equal("24:00", minutes.Invoke(null, new object[] { "2000" }));
+
+            // A second block that failed on a remaining time that is not a number is read again.
+            var replies = Example("mobius.replies");
+            using (var unit = new DeviceStandIn("hid", replies.Replace("HOL:RemainingTime 125", "HOL:RemainingTime --")))
+            {
+                Environment.SetEnvironmentVariable("HID_DEVICES", "2222:0001:65:" + unit.Link);
+                PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(0x2222, 0x0001);
+                PowerSystemGlobals.HidUsb.Connect();
+                var loop = typeof(MobiusPower).GetField("_loop", BindingFlags.NonPublic | BindingFlags.Static);
+                var current = typeof(MobiusPower).GetMethod("GetCurrentInfo", BindingFlags.NonPublic | BindingFlags.Static);
+                loop.SetValue(null, 1);
+                current.Invoke(null, new object[] { false });
+                File.WriteAllText(unit.ReplyFile, replies.Replace("HOL:ChargeLevel 80", "HOL:ChargeLevel 60"));
+                current.Invoke(null, new object[] { false });
+                Assert.Equal("60", PowerSystemGlobals.WebPacket.BattChargeLevel);
+                Assert.Equal(0, loop.GetValue(null));
+                PowerSystemGlobals.HidUsb.Dispose();
+            }
         }
 
         [Fact]

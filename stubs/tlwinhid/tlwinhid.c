@@ -3,7 +3,8 @@
    is the text file named by TLWINHID_USAGES, one "page,id value" line per usage (page and id in
    hex as TrippLite.Commands writes them, the value in decimal), read again on every call.
    HID_Open gives a handle while that file exists; HID_GetUsage puts the value of the page and
-   usage id into the first data byte and returns 1, or returns 0 when the file has no such line;
+   usage id into the first four data bytes, little-endian, sets the size to 4 and returns 1, or
+   returns 0 when the file has no such line;
    HID_Close lets the handle go.
    Build: gcc -shared -fPIC -o libtlwinhid.so tlwinhid.c */
 #include <stdio.h>
@@ -37,7 +38,8 @@ int HID_GetUsage(void *port, unsigned short linkpage, unsigned short linkid, uns
         return 0;
     while (!found && fgets(line, sizeof line, file))
         if (sscanf(line, "%x,%x %u", &page, &id, &value) == 3 && page == usagepage && id == usageid) {
-            data[0] = (unsigned char)value;
+            for (*size = 0; *size < 4; ++*size)
+                data[*size] = (unsigned char)(value >> (8 * *size));
             found = 1;
         }
     fclose(file);

@@ -119,8 +119,9 @@ namespace ZalraRia.MobiusPowerSystem
                      }
                  }
              }
-             catch (Exception)
+             catch (Exception ex)
              {
+                 Msg("Error on CountDownTimer " + ex.Message);
              }
 
             CountDownTimer.Start();
@@ -250,7 +251,7 @@ namespace ZalraRia.MobiusPowerSystem
                      PowerSystemGlobals.WebPacket.Dc1Errors = PowerSystemGlobals.GetMobiusVal(DirectCurrentBoard1.GetErrors);
                  }
 
-                 if (_loop == 2 | getAll)
+                 if (_loop >= 2 | getAll)
                  {
                      PowerSystemGlobals.WebPacket.Dc2VoltA =
                          PowerSystemGlobals.GetMobiusVal(DirectCurrentBoard2.GetVoltageChannel1);
@@ -286,7 +287,7 @@ namespace ZalraRia.MobiusPowerSystem
                      PowerSystemGlobals.WebPacket.RemainingBattTime = PowerSystemGlobals.GetMobiusVal(Holster.GetRemainingTime);
                      PowerSystemGlobals.WebPacket.RemainingBattTimeMin =
                          RemainingTimeMinutes(PowerSystemGlobals.WebPacket.RemainingBattTime);
-                     PowerSystemGlobals.WebPacket.Sut = GetUpTime().Seconds.ToString();
+                     PowerSystemGlobals.WebPacket.Sut = ((long)GetUpTime().TotalSeconds).ToString();
                      PowerSystemGlobals.WebPacket.Ipc = "1";
                      PowerSystemGlobals.WebPacket.SparePinStatus = PowerSystemGlobals.GetMobiusVal(MainControlBoard.GetSparePinStatus);
                      PowerSystemGlobals.WebPacket.ChargerStatus = PowerSystemGlobals.GetMobiusVal(MainControlBoard.GetBubChargerStatus);

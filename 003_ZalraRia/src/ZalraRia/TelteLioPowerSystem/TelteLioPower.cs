@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Net;
 using System.Text;
@@ -93,9 +94,6 @@ namespace ZalraRia.TelteLioPowerSystem
             catch (Exception r)
             {
                 Msg("Error on PacketTimerElapsed " + r.Message);
-                // When the exception is rethrown, the restart lines below are skipped and both
-                // timers stay stopped.
-                throw;
             }
             PacketTimer.Start();
             CountDownTimer.Start();
@@ -304,6 +302,7 @@ namespace ZalraRia.TelteLioPowerSystem
                 }
                 // Tells the watchdog that a full poll cycle completed.
                 _valuesLoaded = true;
+                gotValues = true;
 
                 // The startup packet is sent once, after the first poll cycle that throws no
                 // exception.
@@ -433,12 +432,12 @@ namespace ZalraRia.TelteLioPowerSystem
                         Msg("...QAV->" + returnVal);
                         _telteLioBattery.OutputVoltage = itemArray[1];
                         // Volts are converted to millivolts. Example: "12.80" becomes 12800.
-                        var val = Convert.ToDouble(_telteLioBattery.OutputVoltage) * 1000;
+                        var val = Convert.ToDouble(_telteLioBattery.OutputVoltage, CultureInfo.InvariantCulture) * 1000;
                         _telteLioBattery.OutputVoltage = val.ToString("");
                         _telteLioBattery.BatteryVoltage = itemArray[2];
-                        _telteLioBattery.BatteryVoltage = (Convert.ToDouble(_telteLioBattery.BatteryVoltage) * 1000).ToString("");
+                        _telteLioBattery.BatteryVoltage = (Convert.ToDouble(_telteLioBattery.BatteryVoltage, CultureInfo.InvariantCulture) * 1000).ToString("");
                         _telteLioBattery.OutLoadCurrent = itemArray[5];
-                        _telteLioBattery.OutLoadCurrent = (Convert.ToDouble(_telteLioBattery.OutLoadCurrent) * 1000).ToString("");
+                        _telteLioBattery.OutLoadCurrent = (Convert.ToDouble(_telteLioBattery.OutLoadCurrent, CultureInfo.InvariantCulture) * 1000).ToString("");
                         // Only QAV readings feed the current average. QGS later overwrites
                         // OutLoadCurrent, but its value is not added to totalAmps.
                         int amp = Convert.ToInt32(_telteLioBattery.OutLoadCurrent);
@@ -535,7 +534,7 @@ namespace ZalraRia.TelteLioPowerSystem
                             _telteLioBattery.OutLoadpctUnit = itemArray[4];
                             _telteLioBattery.ChargerVdc = itemArray[5];
                             _telteLioBattery.UnitTemperature = itemArray[6];
-                            var cd = Convert.ToDouble(_telteLioBattery.OutLoadCurrent);
+                            var cd = Convert.ToDouble(_telteLioBattery.OutLoadCurrent, CultureInfo.InvariantCulture);
                             // The sign is inverted and amps become mA. Example: "-1.5" gives 1500.
                             cd *= -1000;
                             _telteLioBattery.OutLoadCurrent = cd.ToString("");
@@ -557,7 +556,7 @@ namespace ZalraRia.TelteLioPowerSystem
                                 try
                                 {
 
-                                    var wh = Convert.ToDouble(_telteLioBattery.BatteryVoltage);
+                                    var wh = Convert.ToDouble(_telteLioBattery.BatteryVoltage) / 1000;
                                     var capacity = batcap / wh * 1000;
 
                                     _telteLioBattery.BatteryCapacity = capacity.ToString("#####");
@@ -574,7 +573,7 @@ namespace ZalraRia.TelteLioPowerSystem
                             _telteLioBattery.UnitTemperature = itemArray[6];
                             // The Celsius reading is rounded before conversion. Example: 24.6
                             // becomes 25, which becomes 77 °F.
-                            int CDecimal = Convert.ToInt32(Math.Round(Convert.ToDouble(_telteLioBattery.UnitTemperature), 0));
+                            int CDecimal = Convert.ToInt32(Math.Round(Convert.ToDouble(_telteLioBattery.UnitTemperature, CultureInfo.InvariantCulture), 0));
                             _telteLioBattery.UnitTemperature = ConvertCtoF(CDecimal).ToString();
                             Msg("=================Unit temperature = " + _telteLioBattery.UnitTemperature);
                             int Val = Convert.ToInt32(_telteLioBattery.UnitTemperature);

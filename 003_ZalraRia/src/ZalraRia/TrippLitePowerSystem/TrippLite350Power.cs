@@ -129,11 +129,12 @@ namespace ZalraRia.TrippLitePowerSystem
                 _selectedDevice = _deviceList[0];
             }
 
+            // With no device found, hcDevice stays null until the Connected notification.
             if (_selectedDevice != null)
+            {
                 hcDevice = new HcDevice(_selectedDevice);
-
-            // If no device was found, hcDevice is still null here and this line throws.
-            hcDevice.OnChange += NewData;
+                hcDevice.OnChange += NewData;
+            }
         }
 
 
@@ -434,9 +435,8 @@ namespace ZalraRia.TrippLitePowerSystem
                 // Reads only ControlSet001 and takes the first instance subkey. A missing key
                 // throws a NullReferenceException, which is caught below, and an empty string is
                 // returned.
-                var subKeys = Registry.LocalMachine.OpenSubKey(@"system\ControlSet001\Enum\USB\VID_09AE&PID_0001")
-                    .GetSubKeyNames();
-                serNum = subKeys[0];
+                using (var key = Registry.LocalMachine.OpenSubKey(@"system\ControlSet001\Enum\USB\VID_09AE&PID_0001"))
+                    serNum = key.GetSubKeyNames()[0];
             }
             catch (Exception)
             {
@@ -454,6 +454,7 @@ namespace ZalraRia.TrippLitePowerSystem
                 PowerSystemGlobals.HidUsb.Disconnect();
                 PowerSystemGlobals.HidUsb.Dispose();
                 PowerSystemGlobals.HidUsb = new UsbInterface(PowerSystemGlobals.VidTrippLite, PowerSystemGlobals.PidTrippLite);
+                PowerSystemGlobals.HidUsb.Notify += HidUsb_Notify;
                 PowerSystemGlobals.HidUsb.Connect();
                 badPackets = 0;
                 return "";
@@ -670,9 +671,8 @@ namespace ZalraRia.TrippLitePowerSystem
 
         private static void PacketTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Pauses the refresh so device data cannot change while the report is built. An
-            // exception is rethrown before the restart below runs, so both timers then stay
-            // stopped.
+            // Pauses the refresh so device data cannot change while the report is built; an
+            // exception is logged and both timers still restart.
             CountDownTimer.Stop();
             PacketTimer.Stop();
             try
@@ -685,7 +685,6 @@ namespace ZalraRia.TrippLitePowerSystem
             catch (Exception ex)
             {
                 Msg("Error on PacketTimerElapsed " + ex.Message);
-                throw;
             }
 
             PacketTimer.Start();
@@ -822,15 +821,14 @@ namespace ZalraRia.TrippLitePowerSystem
             {
                 case ConnectionStatus.Connected:
                     Msg("Workstation Connected");
-                    // Reconnects the transport whenever a connect event arrives, and recreates
-                    // hcDevice if a disconnect had cleared it.
+                    // Reconnects the transport whenever a connect event arrives, and opens the unit
+                    // again if a disconnect had cleared hcDevice or none was found at start.
                     PowerSystemGlobals.HidUsb.Disconnect();
                     PowerSystemGlobals.HidUsb.Connect();
                     PowerSystemGlobals.WcfStatus.UsbConnected = true;
                     if (hcDevice == null)
                     {
-                        hcDevice = new HcDevice(_selectedDevice);
-                        hcDevice.OnChange += NewData;
+                        OpenTrippLite();
                     }
                     CountDownTimer.Start();
 

@@ -295,6 +295,10 @@ namespace ZalraRia.TrippLitePowerSystem
             catch (Exception)
             {
             }
+            finally
+            {
+                key?.Close();
+            }
             return sn;
         }
 
@@ -305,13 +309,20 @@ namespace ZalraRia.TrippLitePowerSystem
         static string BuildTrippLiteString()
         {
             // The existing interface is disconnected and disposed before it is replaced, so the
-            // old device handle is released.
+            // old device handle is released; the native port is closed and opens again on the
+            // next read, and the new interface gets the Notify handler.
             if (badPackets > 10)
             {
+                if (port != IntPtr.Zero)
+                {
+                    HID_Close(port);
+                    port = IntPtr.Zero;
+                }
                 PowerSystemGlobals.HidUsb.Disconnect();
                 ((HidUsb.Alnevex.Common.Interfaces.Disposable)PowerSystemGlobals.HidUsb).Dispose();
                 PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(PowerSystemGlobals.VidTrippLite,
                    PowerSystemGlobals.PidTrippLite);
+                PowerSystemGlobals.HidUsb.Notify += HidUsb_Notify;
                 PowerSystemGlobals.HidUsb.Connect();
                 badPackets = 0;
                 return "";
@@ -431,8 +442,8 @@ namespace ZalraRia.TrippLitePowerSystem
         }
 
         /// <summary>
-        /// The command is "page,id" in hex. Only the first byte of the reply is returned, so values
-        /// range from 0 to 255. Returns "0" when the port cannot be opened or an exception occurs.
+        /// The command is "page,id" in hex. The reply's first four bytes are read as one
+        /// little-endian value. Returns "0" when the port cannot be opened or an exception occurs.
         /// </summary>
         unsafe public static string GetTripLiteVal(string cmd)
         {
@@ -465,7 +476,7 @@ namespace ZalraRia.TrippLitePowerSystem
                 {
                     ulong* pulSize = &iSize;
                     HID_GetUsage((void*)port, 0, 0, (ushort)page, (ushort)id, buf, pulSize);
-                    ret = buf[0];
+                    ret = BitConverter.ToInt32(buf, 0);
                 }
                 else
                 {
@@ -520,7 +531,7 @@ namespace ZalraRia.TrippLitePowerSystem
 
         /// <summary>
         /// The read timer is paused so a packet is never built while a read pass is running. Both
-        /// timers restart only if sending does not throw.
+        /// timers restart after it, also when building or sending throws.
         /// </summary>
         static void PacketTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -537,9 +548,6 @@ namespace ZalraRia.TrippLitePowerSystem
             catch (Exception ex)
             {
                 Msg("Error on PacketTimerElapsed " + ex.Message);
-                // Rethrowing skips the restarts below, so packets and reads stop until the
-                // Connected notification starts the read timer again.
-                throw;
             }
             PacketTimer.Start();
             CountDownTimer.Start();
