@@ -32,6 +32,8 @@ namespace Tests
             device.OnChange += type => { if (type == HcMessageType.DeviceID) done.Set(); };
             device.Refresh();
             Assert.True(done.Wait(10000));
+            // The refresh pauses once more after the last query.
+            Thread.Sleep(200);
             return device;
         }
 

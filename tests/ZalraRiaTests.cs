@@ -83,6 +83,9 @@ namespace Tests
                 finally
                 {
                     Stop(service);
+                    // A timer handler that was running restarts its timer as it ends: stop that too.
+                    Thread.Sleep(2000);
+                    Stop(service);
                 }
             }
         }
