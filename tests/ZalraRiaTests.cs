@@ -90,6 +90,16 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// Lists the unit (65-byte reports) in HID_DEVICES and connects the power systems' transport to it.
+        /// </summary>
+        public static void Connect(DeviceStandIn unit, int vid, int pid)
+        {
+            Environment.SetEnvironmentVariable("HID_DEVICES", $"{vid:X4}:{pid:X4}:65:{unit.Link}");
+            PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(vid, pid);
+            PowerSystemGlobals.HidUsb.Connect();
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds)
         {
             for (var i = 0; i < seconds * 10 && !condition(); i++)
@@ -191,10 +201,8 @@ namespace Tests
             var assembly = typeof(ZalraRiaService).Assembly;
             using (var unit = new DeviceStandIn("hid", ""))
             {
-                Environment.SetEnvironmentVariable("HID_DEVICES", "1111:0001:65:" + unit.Link);
                 ZalraRiaStart.Settings("GetDataInterval", "1", "PacketInterval", "4");
-                PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(0x1111, 0x0001);
-                PowerSystemGlobals.HidUsb.Connect();
+                ZalraRiaStart.Connect(unit, 0x1111, 0x0001);
                 // A TelteLio voltage with a fraction of a millivolt, and a Tripp Lite unit before
                 // its first read pass.
                 var telteLio = Activator.CreateInstance(assembly.GetType("ZalraRia.TelteLioPowerSystem.BatteryDetail"), true);
@@ -329,10 +337,8 @@ namespace Tests
             var replies = Example("telteLio.replies");
             using (var unit = new DeviceStandIn("hid", replies))
             {
-                Environment.SetEnvironmentVariable("HID_DEVICES", "1111:0001:65:" + unit.Link);
                 ZalraRiaStart.Settings("GetDataInterval", "1", "PacketInterval", "4");
-                PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(0x1111, 0x0001);
-                PowerSystemGlobals.HidUsb.Connect();
+                ZalraRiaStart.Connect(unit, 0x1111, 0x0001);
                 var detail = Activator.CreateInstance(power.Assembly.GetType("ZalraRia.TelteLioPowerSystem.BatteryDetail"), true);
                 power.GetField("_telteLioBattery", flags).SetValue(null, detail);
                 Func<string, object> value = name => detail.GetType().GetProperty(name).GetValue(detail);
@@ -394,9 +400,7 @@ namespace Tests
             var replies = Example("mobius.replies");
             using (var unit = new DeviceStandIn("hid", replies.Replace("HOL:RemainingTime 125", "HOL:RemainingTime --")))
             {
-                Environment.SetEnvironmentVariable("HID_DEVICES", "2222:0001:65:" + unit.Link);
-                PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(0x2222, 0x0001);
-                PowerSystemGlobals.HidUsb.Connect();
+                ZalraRiaStart.Connect(unit, 0x2222, 0x0001);
                 var loop = typeof(MobiusPower).GetField("_loop", BindingFlags.NonPublic | BindingFlags.Static);
                 var current = typeof(MobiusPower).GetMethod("GetCurrentInfo", BindingFlags.NonPublic | BindingFlags.Static);
                 loop.SetValue(null, 1);
