@@ -38,7 +38,7 @@ namespace Tests
 
         public static string Repo(string path)
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var dir = Path.GetDirectoryName(typeof(DeviceStandIn).Assembly.Location);
             while (!File.Exists(Path.Combine(dir, "stubs", "device_standin.py")))
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             return Path.Combine(dir, path);

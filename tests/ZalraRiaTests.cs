@@ -20,7 +20,7 @@ namespace Tests
         public static void Settings(params string[] settings)
         {
             var config = ConfigurationManager.OpenMappedExeConfiguration(
-                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile },
+                new ExeConfigurationFileMap { ExeConfigFilename = typeof(ZalraRiaStart).Assembly.Location + ".config" },
                 ConfigurationUserLevel.None);
             for (var i = 0; i < settings.Length; i += 2)
             {
@@ -28,10 +28,10 @@ namespace Tests
                 config.AppSettings.Settings.Add(settings[i], settings[i + 1]);
             }
             config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-            // Mono's RefreshSection keeps the loaded configuration: drop it so the file is read again.
+            // The tests run in the test host's domain, whose configuration is the host's: Mono's
+            // ConfigurationManager is given this file's instead.
             var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
-            system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(system, null);
+            system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(system, config);
         }
 
         public static ZalraRiaService Start(params string[] settings)
