@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.IO.Pipes;
 using System.Reflection;
 using System.Threading;
 using Connect;
@@ -83,6 +84,10 @@ namespace Tests
                 finally
                 {
                     Stop(service);
+                    // Mono's closed named-pipe listener still waits for a connection: give it one, so
+                    // that no wait is left running when the test host ends.
+                    using (var pipe = new NamedPipeClientStream(".", @"alnevexmedical\IPCTest"))
+                        pipe.Connect(1000);
                     // A timer handler that was running restarts its timer as it ends: stop that too.
                     Thread.Sleep(2000);
                     Stop(service);
