@@ -136,9 +136,8 @@ namespace TeldaRa
             psPort.ReadTimeout = 2000;
             try
             {
-                var psCheckType = psPort.ReadLine();
-                var bytes = Encoding.ASCII.GetBytes(psCheckType);
-                var getHex = ByteArrayToString(bytes);
+                var reply = psPort.ReadLine();
+                var bytes = Encoding.ASCII.GetBytes(reply);
                 // ReadLine stops at NewLine "\r", so the returned text has no terminator.
                 return Encoding.ASCII.GetString(bytes);
             }
@@ -197,16 +196,16 @@ namespace TeldaRa
         #region library
         public static bool InitializePort()
         {
-            var ers = ComPortNames("0451", "3410");
+            var registryPorts = ComPortNames("0451", "3410");
 
             // Only ports both in the registry list and reported by the system are tried; the first
             // one that opens is kept and the rest are not tried.
-            if (ers.Count > 0)
+            if (registryPorts.Count > 0)
             {
                 // for each port that matches the device, see if opens
                 foreach (string s in SerialPort.GetPortNames())
                 {
-                    if (ers.Contains(s))
+                    if (registryPorts.Contains(s))
                     {
                         // Each attempt replaces psPort; a port that failed to open is not closed
                         // or disposed here.
@@ -247,9 +246,8 @@ namespace TeldaRa
                 decimal temp;
                 // TryParse leaves temp at 0 when the reply does not parse, including the "0" that
                 // ReadPort returns on timeout.
-                decimal.TryParse(FormatData(tempString, 47), NumberStyles.Number, CultureInfo.InvariantCulture, out temp);
-                double TempValue = (double)(Math.Round(temp, 2));
-                return TempValue;
+                decimal.TryParse(FormatData(tempString, (int)BatteryParameters.P47_Heatsink_Temperature), NumberStyles.Number, CultureInfo.InvariantCulture, out temp);
+                return (double)Math.Round(temp, 2);
             }
         }
 
@@ -261,14 +259,14 @@ namespace TeldaRa
                 var AvgDischargeLevel = GetResult(AverageDischargeLevelCommand);
 
                 int TotalDischargesInt = 0;
-                int.TryParse(FormatData(TotalDischarges, 66), out TotalDischargesInt);
+                int.TryParse(FormatData(TotalDischarges, (int)BatteryParameters.P66_Total_Discharges), out TotalDischargesInt);
 
-                double AvgDischgargeInt = 0;
-                double.TryParse(FormatData(AvgDischargeLevel, 68), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out AvgDischgargeInt);
+                double AvgDischargePercent = 0;
+                double.TryParse(FormatData(AvgDischargeLevel, (int)BatteryParameters.P68_Average_Discharge_Level), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out AvgDischargePercent);
 
                 // Scales discharges by the depth not reached; e.g. 200 discharges at an average
                 // level of 40 gives 200 * 0.6 = 120.
-                return Math.Round((TotalDischargesInt * (1 - (AvgDischgargeInt / 100))), 0);
+                return Math.Round((TotalDischargesInt * (1 - (AvgDischargePercent / 100))), 0);
             }
         }
 
@@ -284,7 +282,7 @@ namespace TeldaRa
         {
             // Double.Parse throws on a reply it cannot parse; several getters below share this,
             // unlike Temperature and CycleCount, which fall back to 0.
-            get { return Double.Parse(FormatData(GetResult(BatteryCapacityCommand), 63), CultureInfo.InvariantCulture); }
+            get { return Double.Parse(FormatData(GetResult(BatteryCapacityCommand), (int)BatteryParameters.P63_Battery_Capacity), CultureInfo.InvariantCulture); }
         }
 
         public static bool Chargining
@@ -292,7 +290,7 @@ namespace TeldaRa
             get
             {
                 var Chargining = false;
-                if (Double.Parse(FormatData(GetResult(ChargeFlagCommand), 69), CultureInfo.InvariantCulture) != 0)
+                if (Double.Parse(FormatData(GetResult(ChargeFlagCommand), (int)BatteryParameters.P69_Charge_Flag), CultureInfo.InvariantCulture) != 0)
                 {
                     Chargining = true;
                 }
@@ -305,13 +303,13 @@ namespace TeldaRa
             get
             {
                 double returnval = 0.0;
-                var TopingTime = GetResult(TopChargeTimeCommand);
+                var ToppingTime = GetResult(TopChargeTimeCommand);
                 var ChargeState = GetResult(ChargeStateCommand);
 
                 // Topping time is read in seconds; dividing by 3600 turns it into hours.
-                double topping = Double.Parse(FormatData(TopingTime, 30), CultureInfo.InvariantCulture);
+                double topping = Double.Parse(FormatData(ToppingTime, (int)BatteryParameters.P30_Topping_Charge_Time), CultureInfo.InvariantCulture);
                 double capacity = BatteryCapacity;
-                double charge = Double.Parse(FormatData(ChargeState, 32), CultureInfo.InvariantCulture);
+                double charge = Double.Parse(FormatData(ChargeState, (int)BatteryParameters.P32_Charge_State), CultureInfo.InvariantCulture);
 
                 if (Chemistry == "LiFE" && charge == 9 && capacity < 100)
                 {
@@ -335,8 +333,8 @@ namespace TeldaRa
                 var batteryAmpHours = GetResult(AmpHoursCommand);
                 var batteryLoadCorrectedCurrent = GetResult(BatteryLoadCorrectedCurrentCommand);
 
-                double amphours = double.Parse(FormatData(batteryAmpHours, 61), CultureInfo.InvariantCulture);
-                double currentOut = Math.Abs(double.Parse(FormatData(batteryLoadCorrectedCurrent, 65), CultureInfo.InvariantCulture));
+                double amphours = double.Parse(FormatData(batteryAmpHours, (int)BatteryParameters.P61_Amp_Hours), CultureInfo.InvariantCulture);
+                double currentOut = Math.Abs(double.Parse(FormatData(batteryLoadCorrectedCurrent, (int)BatteryParameters.P65_Battery_Load_Corrected_Current), CultureInfo.InvariantCulture));
                 // Floors the draw at 0.22 A so an idle or zero reading cannot divide by zero; e.g.
                 // 5.5 Ah at 0.1 A is treated as 5.5 / 0.22 * 60 = 1500 minutes.
                 if (currentOut < .22) currentOut = .22;
@@ -357,12 +355,12 @@ namespace TeldaRa
                 var batteryChargeState = GetResult(ChargeStateCommand);
                 var batteryCurrent = GetResult(BatteryCurrentCommand);
 
-                double batteryRating = double.Parse(FormatData(batteryAHRating, 10), CultureInfo.InvariantCulture);
-                double batteryHealth = double.Parse(FormatData(batteryQuality, 64), CultureInfo.InvariantCulture);
-                double batteryCapacity = double.Parse(FormatData(batteryAmpHours, 61), CultureInfo.InvariantCulture);
-                double timecalc = double.Parse(FormatData(batteryLoadCorrectedCurrent, 65), CultureInfo.InvariantCulture);
-                double ChargeCheck = double.Parse(FormatData(batteryChargeState, 32), CultureInfo.InvariantCulture);
-                double batteryCurrentOut = double.Parse(FormatData(batteryCurrent, 2), CultureInfo.InvariantCulture);
+                double batteryRating = double.Parse(FormatData(batteryAHRating, (int)BatteryParameters.P10_A_H_Rating), CultureInfo.InvariantCulture);
+                double batteryHealth = double.Parse(FormatData(batteryQuality, (int)BatteryParameters.P64_Battery_Quality), CultureInfo.InvariantCulture);
+                double amphours = double.Parse(FormatData(batteryAmpHours, (int)BatteryParameters.P61_Amp_Hours), CultureInfo.InvariantCulture);
+                double correctedCurrent = double.Parse(FormatData(batteryLoadCorrectedCurrent, (int)BatteryParameters.P65_Battery_Load_Corrected_Current), CultureInfo.InvariantCulture);
+                double ChargeCheck = double.Parse(FormatData(batteryChargeState, (int)BatteryParameters.P32_Charge_State), CultureInfo.InvariantCulture);
+                double batteryCurrentOut = double.Parse(FormatData(batteryCurrent, (int)BatteryParameters.P02_Battery_Current), CultureInfo.InvariantCulture);
 
                 double pct = BatteryPercentageRemaining;
                 string chem = Chemistry;
@@ -375,8 +373,8 @@ namespace TeldaRa
                 {
                     // Guards the division: a zero or negative current would give infinity or a
                     // negative time, so it is floored at 0.01 A.
-                    if (timecalc <= 0) timecalc = .01;
-                    OutMins = ((batteryRating * batteryHealth) - batteryCapacity) / (timecalc) * 60;
+                    if (correctedCurrent <= 0) correctedCurrent = .01;
+                    OutMins = ((batteryRating * batteryHealth) - amphours) / (correctedCurrent) * 60;
                     //figure out remaining time based on current draw...
                 }
                 if (ChargeCheck == 9)
@@ -396,7 +394,7 @@ namespace TeldaRa
                     //  LiFE behavior is different.
                     if (ChargeCheck == 7)
                     {
-                        OutMins = ((3600 / batteryCurrentOut) * ((45) - batteryCapacity)) / 60;
+                        OutMins = ((3600 / batteryCurrentOut) * ((45) - amphours)) / 60;
                         OutMins = OutMins - 30;
                         // Stored so that later state-9 reads can count down from the last state-7
                         // estimate instead of recomputing it.
@@ -406,7 +404,7 @@ namespace TeldaRa
                     }
                     else if (ChargeCheck == 9)
                     {
-                        double calc = (3600 / batteryCurrentOut) * ((45) - batteryCapacity);
+                        double calc = (3600 / batteryCurrentOut) * ((45) - amphours);
                         if (calc == 0) calc = 1;
                         calc = (batteryCurrentOut - 4) * (4200 / calc);
                         OutMins = calc / 60;
@@ -430,7 +428,7 @@ namespace TeldaRa
         {
             get
             {
-                double batteryQuality = double.Parse(FormatData(GetResult(BatteryQualityCommand), 64), CultureInfo.InvariantCulture);
+                double batteryQuality = double.Parse(FormatData(GetResult(BatteryQualityCommand), (int)BatteryParameters.P64_Battery_Quality), CultureInfo.InvariantCulture);
                 // Quality is a fraction; capping at 1 keeps the reported health at or below 100
                 // percent.
                 if (batteryQuality > 1)
@@ -445,22 +443,22 @@ namespace TeldaRa
         
         public static double BatteryAmps
         {
-            get { return Double.Parse(FormatData(GetResult(BatteryCurrentCommand), 2), CultureInfo.InvariantCulture); }
+            get { return Double.Parse(FormatData(GetResult(BatteryCurrentCommand), (int)BatteryParameters.P02_Battery_Current), CultureInfo.InvariantCulture); }
         }
         
         public static double BatteryVolts
         {
-            get { return Double.Parse(FormatData(GetResult(BatteryVoltageCommand), 1), CultureInfo.InvariantCulture); }
+            get { return Double.Parse(FormatData(GetResult(BatteryVoltageCommand), (int)BatteryParameters.P01_Battery_Voltage), CultureInfo.InvariantCulture); }
         }
         
         public static double BatteryWattHours
         {
-            get { return Double.Parse(FormatData(GetResult(BatteryLoadPowerWatts), 44), CultureInfo.InvariantCulture); }
+            get { return Double.Parse(FormatData(GetResult(BatteryLoadPowerWatts), (int)BatteryParameters.P44_Load_Power_Watts), CultureInfo.InvariantCulture); }
         }
 
         public static double AmpHours
         {
-            get { return Double.Parse(FormatData(GetResult(AmpHoursCommand), 61), CultureInfo.InvariantCulture); }
+            get { return Double.Parse(FormatData(GetResult(AmpHoursCommand), (int)BatteryParameters.P61_Amp_Hours), CultureInfo.InvariantCulture); }
         }
 
         #endregion
