@@ -10,7 +10,6 @@ using HidUsb.Alnevex.Transport.Response;
 using HidUsb.Alnevex.Transport.Enumerations;
 using HidUsb.Alnevex.Transport.EventArguments;
 using System.Net.Sockets;
-using System.Diagnostics;
 using static RaldaLix.Wlan;
 using RaldaLix;
 
@@ -124,9 +123,6 @@ namespace ZalraRia.TelteLioPowerSystem
             // The average current is kept within 0..10000.
             if (avgAmps < 0) { avgAmps = 0; }
             if (avgAmps > 10000) { avgAmps = 10000; }
-            // validation of power information
-            if (avgAmps < 0) { avgAmps = 0; }
-            if (avgAmps > 10000) { avgAmps = 10000; }
 
             // The counters reset so each packet covers only the readings taken since the previous
             // one.
@@ -141,10 +137,6 @@ namespace ZalraRia.TelteLioPowerSystem
 
             // Temperatures are already in Fahrenheit, converted in QGS, and are kept within
             // 60..150.
-            if (avgTemp > 150) { avgTemp = 150; }
-            if (avgTemp < 60) { avgTemp = 60; }
-
-            // validation of power information
             if (avgTemp > 150) { avgTemp = 150; }
             if (avgTemp < 60) { avgTemp = 60; }
 
@@ -207,8 +199,7 @@ namespace ZalraRia.TelteLioPowerSystem
                     Wlan.WlanAvailableNetwork network = networks[i];
                     // Only the first network of the first interface is read. The result is "0"
                     // when no networks are listed.
-                    uint waku = network.wlanSignalQuality;
-                    return waku.ToString();
+                    return network.wlanSignalQuality.ToString();
                 }
             }
             return "0";
@@ -385,8 +376,6 @@ namespace ZalraRia.TelteLioPowerSystem
             string returnVal = "";
             currCommand = cmd;
             Msg("Write->" + cmd);            
-            Stopwatch watch = new Stopwatch();
-            watch.Start();
             WriteUsb(cmd);
                         
             // retreive data
@@ -539,32 +528,31 @@ namespace ZalraRia.TelteLioPowerSystem
                             cd *= -1000;
                             _telteLioBattery.OutLoadCurrent = cd.ToString("");
 
-                            var val1 = itemArray[5];
                             var batcap = Convert.ToInt32(battcap);
 
-                            if (val1 == "---.-")
+                            if (_telteLioBattery.ChargerVdc == "---.-")
                             {
                                 // Capacity in mAh is Wh divided by volts. Example: 300 Wh at 12800
                                 // mV is 300 / 12.8 * 1000 = 23437.5, and the "#####" format rounds
                                 // it to 23438.
-                                double watts = (batcap / (Convert.ToDouble(_telteLioBattery.BatteryVoltage) / 1000) * 1000);
+                                double capacity = (batcap / (Convert.ToDouble(_telteLioBattery.BatteryVoltage) / 1000) * 1000);
                                 _telteLioBattery.NominalVoltsOut = Convert.ToInt32(_telteLioBattery.BatteryVoltage).ToString("");
-                                _telteLioBattery.BatteryCapacity = watts.ToString("#####");
+                                _telteLioBattery.BatteryCapacity = capacity.ToString("#####");
                             }
                             else
                             {
                                 try
                                 {
 
-                                    var wh = Convert.ToDouble(_telteLioBattery.BatteryVoltage) / 1000;
-                                    var capacity = batcap / wh * 1000;
+                                    var volts = Convert.ToDouble(_telteLioBattery.BatteryVoltage) / 1000;
+                                    var capacity = batcap / volts * 1000;
 
                                     _telteLioBattery.BatteryCapacity = capacity.ToString("#####");
                                 }
                                 catch (Exception)
                                 {
-                                    double watts = (batcap / (Convert.ToDouble(_telteLioBattery.BatteryVoltage) / 1000) * 1000);
-                                    _telteLioBattery.BatteryCapacity = watts.ToString("#####");
+                                    double capacity = (batcap / (Convert.ToDouble(_telteLioBattery.BatteryVoltage) / 1000) * 1000);
+                                    _telteLioBattery.BatteryCapacity = capacity.ToString("#####");
                                 }
 
 
@@ -627,12 +615,9 @@ namespace ZalraRia.TelteLioPowerSystem
                         break;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Msg("Unexpected reponse " + cmd + "->" + returnVal);
-                var st = new StackTrace(e, true);
-                var frame = st.GetFrame(0);
-                var line = frame.GetFileLineNumber();
             }
         }
 
