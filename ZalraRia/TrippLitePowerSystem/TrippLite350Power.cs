@@ -542,8 +542,7 @@ namespace ZalraRia.TrippLitePowerSystem
         {
             try
             {
-                var buf = System.Text.Encoding.ASCII.GetBytes(command);
-                PowerSystemGlobals.HidUsb.Write(buf);
+                PowerSystemGlobals.HidUsb.Write(System.Text.Encoding.ASCII.GetBytes(command));
             }
             catch (Exception ex)
             {
@@ -647,16 +646,14 @@ namespace ZalraRia.TrippLitePowerSystem
                     emptyEnd = true;
                     Array.Copy(result.Data, i + 1, valTemp, 0, result.Data.Length - (i + 1));
 
-                    System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-                    val = encoding.GetString(valTemp).TrimEnd('\0');
+                    val = System.Text.Encoding.ASCII.GetString(valTemp).TrimEnd('\0');
                     break;
                 }
             }
 
             if (!emptyEnd)
             {
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
-                val = encoding.GetString(result.Data).TrimEnd('\0');
+                val = System.Text.Encoding.ASCII.GetString(result.Data).TrimEnd('\0');
             }
 
             val = val.TrimEnd('\r', '\n');
@@ -695,9 +692,7 @@ namespace ZalraRia.TrippLitePowerSystem
 
         private static string FindDeviceType()
         {
-            string deviceType = "7";
-
-            return deviceType;
+            return "7";
         }
 
         private static string GetApMacAddr()
@@ -709,7 +704,6 @@ namespace ZalraRia.TrippLitePowerSystem
 
         private static string GetSignalStrength()
         {
-            uint ss;
             WlanClient client = new WlanClient();
             // Returns the signal quality of the first network listed on the first wireless
             // interface, not necessarily the one currently connected; with none, it returns "0".
@@ -718,8 +712,7 @@ namespace ZalraRia.TrippLitePowerSystem
                 Wlan.WlanAvailableNetwork[] networks = wlanIface.GetAvailableNetworkList(0);
                 foreach (Wlan.WlanAvailableNetwork network in networks)
                 {
-                    ss = network.wlanSignalQuality;
-                    return ss.ToString();
+                    return network.wlanSignalQuality.ToString();
                 }
             }
             return "0";
@@ -794,7 +787,7 @@ namespace ZalraRia.TrippLitePowerSystem
                 PowerSystemGlobals.WcfStatus.CountDownTimer = 120;
 
                 PowerSystemGlobals.WcfStatus.FlashBeacon = false;
-                PowerSystemGlobals.WcfStatus.Charging = _tlDetail.OnAc == "1" ? true : false;
+                PowerSystemGlobals.WcfStatus.Charging = _tlDetail.OnAc == "1";
                 PowerSystemGlobals.WcfStatus.BatteryTemperature = Convert.ToDouble(_tlDetail.Temperature);
                 PowerSystemGlobals.WcfStatus.ModelNumber = _tlDetail.ModelString;
                 PowerSystemGlobals.WcfStatus.OutLoadCurrent = Convert.ToDouble(_tlDetail.BatteryCurrent);

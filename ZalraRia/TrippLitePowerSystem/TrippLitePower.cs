@@ -152,10 +152,7 @@ namespace ZalraRia.TrippLitePowerSystem
                 // Scales Kelvin to Rankine (×1.8) and subtracts 459.67 to get Fahrenheit. For
                 // example, 300 K × 1.8 = 540, and 540 − 459.67 ≈ 80 °F. The "####" format drops
                 // decimals and gives an empty string for 0.
-                var i = 9.00;
-                var j = 5.00;
-                var f = i / j;
-                _tlDetail.Temperature = ((Convert.ToDouble(_tlDetail.Temperature) * f) - 459.67).ToString("####");
+                _tlDetail.Temperature = ((Convert.ToDouble(_tlDetail.Temperature) * 1.8) - 459.67).ToString("####");
                 _tlDetail.BatteryCurrent = GetTripLiteVal(TrippLite.Commands.BatteryCurrent);
                 _tlDetail.ConfigFrequency = GetTripLiteVal(TrippLite.Commands.ConfigFrequency);
                 _tlDetail.ConfigApparentPower = GetTripLiteVal(TrippLite.Commands.ConfigApparentPower);
@@ -319,7 +316,7 @@ namespace ZalraRia.TrippLitePowerSystem
                     port = IntPtr.Zero;
                 }
                 PowerSystemGlobals.HidUsb.Disconnect();
-                ((HidUsb.Alnevex.Common.Interfaces.Disposable)PowerSystemGlobals.HidUsb).Dispose();
+                PowerSystemGlobals.HidUsb.Dispose();
                 PowerSystemGlobals.HidUsb = new HidUsb.Alnevex.Transport.Usb.UsbInterface(PowerSystemGlobals.VidTrippLite,
                    PowerSystemGlobals.PidTrippLite);
                 PowerSystemGlobals.HidUsb.Notify += HidUsb_Notify;
@@ -455,12 +452,11 @@ namespace ZalraRia.TrippLitePowerSystem
             int ret = 0;
             try
             {
-                var data = new byte[64];
                 uint page = 0;
                 uint id = 0;
-                string[] Strings = cmd.Split(',');
-                page = UInt32.Parse(Strings[0], NumberStyles.HexNumber);
-                id = UInt32.Parse(Strings[1], NumberStyles.HexNumber);
+                string[] parts = cmd.Split(',');
+                page = UInt32.Parse(parts[0], NumberStyles.HexNumber);
+                id = UInt32.Parse(parts[1], NumberStyles.HexNumber);
                 byte[] buf = new byte[64];
                 ulong iSize = 64;
                 // The native port is opened lazily, and only while the managed USB link reports a
@@ -577,8 +573,7 @@ namespace ZalraRia.TrippLitePowerSystem
                 var bssList = wlanIface.GetAvailableNetworkList(0);
                 foreach (Wlan.WlanAvailableNetwork network in bssList)
                 {
-                    var s = network.wlanSignalQuality;
-                    return s.ToString();
+                    return network.wlanSignalQuality.ToString();
                 }
             }
             return "0";
