@@ -109,7 +109,7 @@ namespace ZalraRia
         {
             return $"type=7&ipc={p.Ipc}&a=0&bsn={p.BatterySerialNo}&csn={p.WorkstationSerialNumber}&fcc={p.BattCapacityFcc}&vol={p.BatteryVoltage}" +
                    $"&c1v={p.BattCell1}&c2v={p.BattCell2}&c3v={p.BattCell3}&amps={p.BattCurrent}&temp={p.BattTemp}&cl={p.BattChargeLevel}" +
-                   $"&cc={p.CycleCount}&nam={p.BatteryName}&M=0&K=0&D=0&W=0&GE=0&lq={p.LinqQuality}&ip={p.IpAddr}&rt={p.RemainingBattTime}" +
+                   $"&cc={p.CycleCount}&nam={p.BatteryName}&M=0&K=0&D=0&W=0&GE=0&lq={p.LinkQuality}&ip={p.IpAddr}&rt={p.RemainingBattTime}" +
                    $"&cdt={p.CountDownTimer}&mac={GetApMac()}&dmac={GetdMac()}&acs={p.AcConnected}&bbs={p.BatteryStatus}&bcs={p.ChargingStatus}" +
                    $"&bbm=1&ptcv={GetVersion()}&bec={p.BatteryErrors}";
         }

@@ -53,7 +53,7 @@ namespace ZalraRia
         public string IpAddr { get; set; } = "";
         public string Ipc { get; set; } = "";
         public string Lcdfirmware { get; set; } = "";
-        public string LinqQuality { get; set; } = "";
+        public string LinkQuality { get; set; } = "";
         public string MainControlBoardFirmware { get; set; } = "";
         public string MaxCc { get; set; } = "";
         public string MeasuredVoltage { get; set; } = "";

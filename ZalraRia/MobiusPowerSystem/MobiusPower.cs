@@ -230,7 +230,7 @@ namespace ZalraRia.MobiusPowerSystem
                      PowerSystemGlobals.WebPacket.BackupBatteryStatus =
                          PowerSystemGlobals.GetMobiusVal(MainControlBoard.GetBubChargerStatus);
                      PowerSystemGlobals.WebPacket.CycleCount = PowerSystemGlobals.GetMobiusVal(Holster.GetCycleCount);
-                     PowerSystemGlobals.WebPacket.LinqQuality = PowerSystemGlobals.GetMobiusVal(Wifi.GetLinkQuality);
+                     PowerSystemGlobals.WebPacket.LinkQuality = PowerSystemGlobals.GetMobiusVal(Wifi.GetLinkQuality);
                      PowerSystemGlobals.WebPacket.BatteryErrors = PowerSystemGlobals.GetMobiusVal(Holster.GetBatteryErrors);
                      PowerSystemGlobals.WebPacket.BatteryStatus = PowerSystemGlobals.GetMobiusVal(Holster.GetBatteryStatus);
                      PowerSystemGlobals.WebPacket.BattCurrent = PowerSystemGlobals.GetMobiusVal(Holster.GetCurrent);
@@ -372,17 +372,17 @@ namespace ZalraRia.MobiusPowerSystem
 
         private static string RemainingTimeMinutes(string remainingTime)
         {
-            int bs = Convert.ToInt32(remainingTime);
-            if (bs > 1440)
-                bs = 1440; //absolute max 24 hours
+            int minutes = Convert.ToInt32(remainingTime);
+            if (minutes > 1440)
+                minutes = 1440; //absolute max 24 hours
            
             string time = "";
-            if (bs < 60)
-                time = "00:" + bs.ToString("00");
+            if (minutes < 60)
+                time = "00:" + minutes.ToString("00");
             else
             {
-                int hr = bs/60;
-                int mn = bs - (hr*60);
+                int hr = minutes/60;
+                int mn = minutes - (hr*60);
                 time = hr.ToString("00") + ":" + mn.ToString("00");
             }
             return time;
