@@ -20,7 +20,7 @@ namespace TelreTor
     {
         private static string _tempFolder = "";
         public static bool ShutDown = false;
-        private static string TVersion = "1.31";
+        private static string zalraRiaVersion = "1.31";
         public static bool FirstTime = true;
         public static bool CommunicatingWithWfc = false;
 
@@ -113,8 +113,8 @@ namespace TelreTor
                         
                         else
                         {
-                            var raldalixTries = Directory.GetFiles(d).ToList();
-                            raldalixTries.ForEach(f =>
+                            var folderFiles = Directory.GetFiles(d).ToList();
+                            folderFiles.ForEach(f =>
                             {
                             
                                 if (f.ToLower().Contains(deleationKeyWord) && Directory.Exists(d))
@@ -128,7 +128,7 @@ namespace TelreTor
                     catch { }
                 });
             }
-            catch (Exception e) { }
+            catch (Exception) { }
         }
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
@@ -153,7 +153,7 @@ namespace TelreTor
 
 
 
-                TVersion = fileVersionInfo.FileVersion;
+                zalraRiaVersion = fileVersionInfo.FileVersion;
                 if (NewVersionAvailable())
                 {
                     DownloadUpdates();
@@ -209,7 +209,7 @@ namespace TelreTor
                     var newVersionResponse = GetFileViaHttp(url);
                     string[] response = Encoding.UTF8.GetString(newVersionResponse).Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     var webVersion = new Version(response[0]);
-                    var thisVersion = new Version(TVersion);
+                    var thisVersion = new Version(zalraRiaVersion);
                     return webVersion.CompareTo(thisVersion) > 0;
                 }
                 else
@@ -311,9 +311,9 @@ namespace TelreTor
                 try {
                     if (zalraRiaService.Status == ServiceControllerStatus.Running)
                     {
-                        var logginedUsers = Process.GetProcessesByName(ConfigurationManager.AppSettings["monitor"]).ToList();
+                        var monitorProcesses = Process.GetProcessesByName(ConfigurationManager.AppSettings["monitor"]).ToList();
 
-                        logginedUsers.ForEach(p =>
+                        monitorProcesses.ForEach(p =>
                         {
                             ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + p.Id);
 
